@@ -258,9 +258,14 @@ CREATE TABLE IF NOT EXISTS RtspScreenConfig (
             }
             catch (Exception ex)
             {
-                System.Windows.MessageBox.Show($"Device DB init error: {ex.Message}");
+                ShowInitError(ex);
             }
         }
+
+        // Apart from InitializeDatabase, so the database runs where the desktop runtime is absent
+        // (the tests) until an error has to be shown.
+        private static void ShowInitError(Exception ex)
+            => System.Windows.MessageBox.Show($"Device DB init error: {ex.Message}");
 
         public static void OnDevicesChanged(params string[] ips)
         {

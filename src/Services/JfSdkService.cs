@@ -591,7 +591,7 @@ namespace RenraTo.Services
 
             if (ret <= 0) throw new Exception("Playback handle not received.");
 
-            _registry.MapPlayback(ret, devId);
+            _registry.MapPlayback(ret, devId, hWnd);
             _playbackHwnds[ret] = hWnd;
             try { XCloudSdk.XCloudSDK_Device_MediaPause((int)ret, false); } catch { }
 
@@ -1276,10 +1276,10 @@ namespace RenraTo.Services
                     var dto = new SnapshotResultDto(
                         Success: mediaCode == 0 && (jpegBytes != null || (savedPath != null && File.Exists(savedPath))),
                         FilePath: savedPath,
-                        RawJpeg: jpegBytes,
-                        Desc: desc,
-                        ErrorCode: mediaCode,
-                        ErrorMessage: mediaCode != 0 ? (XCloudSdk.StrError(mediaCode) ?? "Snapshot failed") : null
+                        ImageBytes: jpegBytes,
+                        RawJson: desc,
+                        Code: mediaCode,
+                        Error: mediaCode != 0 ? (XCloudSdk.StrError(mediaCode) ?? "Snapshot failed") : null
                     );
 
                     // wake up waiter by seq

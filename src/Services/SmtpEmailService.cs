@@ -26,7 +26,7 @@ namespace RenraTo.Services
             _configuration = configuration;
         }
 
-        public async Task<(bool success, string message)> SendAsync(EmailRequest request, CancellationToken ct = default)
+        public async Task<(bool Ok, string Error)> SendAsync(EmailRequest request, CancellationToken ct = default)
         {
             try
             {
@@ -63,7 +63,7 @@ namespace RenraTo.Services
             }
         }
 
-        public async Task<(bool success, string message)> SendWithFilesAsync(EmailRequest request, IList<IFormFile>? files, CancellationToken ct = default)
+        public async Task<(bool Ok, string Error)> SendWithFilesAsync(EmailRequest request, IList<IFormFile>? files, CancellationToken ct = default)
         {
             try
             {
