@@ -30,11 +30,11 @@ namespace RenraTo.Services
         {
             try
             {
-                string Host = "smtp.gmail.com";
-                int Port = 587;
-                var UserName = "bugreports@mediaplayer.example";          // e.g. yourmail@gmail.com
-                var Password = "<SMTP_APP_PASSWORD>";          // Gmail App Password if 2FA on
-                bool EnableSsl = true;
+                string Host = _configuration.GetValue("Smtp:Host", "smtp.gmail.com")!;
+                int Port = _configuration.GetValue("Smtp:Port", 587);
+                var UserName = _configuration.GetValue("Smtp:UserName", "bugreports@mediaplayer.example");          // e.g. yourmail@gmail.com
+                var Password = _configuration.GetValue("Smtp:Password", "<SMTP_APP_PASSWORD>");          // Gmail App Password if 2FA on
+                bool EnableSsl = _configuration.GetValue("Smtp:EnableSsl", true);
 
                 var email = BuildMessage(request, null, ct);
 
@@ -67,11 +67,11 @@ namespace RenraTo.Services
         {
             try
             {
-                string Host = "smtp.gmail.com";
-                int Port = 587;
-                var UserName = "bugreports@mediaplayer.example";          // e.g. yourmail@gmail.com
-                var Password = "<SMTP_APP_PASSWORD>";          // Gmail App Password if 2FA on
-                bool EnableSsl = true;
+                string Host = _configuration.GetValue("Smtp:Host", "smtp.gmail.com")!;
+                int Port = _configuration.GetValue("Smtp:Port", 587);
+                var UserName = _configuration.GetValue("Smtp:UserName", "bugreports@mediaplayer.example");          // e.g. yourmail@gmail.com
+                var Password = _configuration.GetValue("Smtp:Password", "<SMTP_APP_PASSWORD>");          // Gmail App Password if 2FA on
+                bool EnableSsl = _configuration.GetValue("Smtp:EnableSsl", true);
 
                 var email = BuildMessage(request, files, ct);
 
