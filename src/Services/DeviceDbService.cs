@@ -643,7 +643,7 @@ LIMIT 1;";
             conn.Open();
 
             const string sql = @"
-SELECT Id, Username, Email, Password, Security, AutoLogin, Remarks,InvalidAttempts,LockCount,LockDatetime 
+SELECT Id, Username, Email, Password, Security, AutoLogin, Remarks,InvalidAttempts,LockCount,LockDatetime,PasswordChangedAt
 FROM Registration
 WHERE Email = @Login OR Username = @Login
 LIMIT 1;";
@@ -667,6 +667,7 @@ LIMIT 1;";
                 Remarks = reader["Remarks"] as string,
                 InvalidAttempts = Convert.ToInt32(reader["InvalidAttempts"]),
                 LockCount = Convert.ToInt32(reader["LockCount"]),
+                PasswordChangedAt = reader["PasswordChangedAt"] as string,
                 LockDatetime = reader["LockDatetime"] as string
             };
 
