@@ -766,7 +766,7 @@ namespace RenraTo
             try
             {
                 // 4) Start download
-                var result = await _svc.StartDownloadAsync(deviceId: deviceIp, req: req).ConfigureAwait(false);
+                var result = await _svc.StartDownloadAsync(devId: deviceIp, req: req).ConfigureAwait(false);
                 var handle = result.DownloadHandle;
 
                 // Handle 0 means "no download" to CancelButton_Click and the finally block, so it
