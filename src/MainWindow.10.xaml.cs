@@ -141,6 +141,8 @@ namespace RenraTo
                 Dispatcher.Invoke(() =>
                 {
                     DownloadProgressBar.Visibility = Visibility.Collapsed;
+                    // "Open downloaded file" is offered once the file is there.
+                    if (File.Exists(_activeDownloadPath)) OpenDownloadedBtn.Visibility = Visibility.Visible;
                     try { MessageBox.Show("Download complete.", "Download", MessageBoxButton.OK, MessageBoxImage.Information); } catch { }
                 });
             }

@@ -1,6 +1,4 @@
 using LibVLCSharp.Shared;
-using RenraTo.Contracts;
-using RenraTo.Contracts.Imports;
 using RenraTo.Services;
 using System;
 using System.Runtime.InteropServices;
@@ -115,27 +113,18 @@ namespace RenraTo
                     }
                 };
 
-                // Mouse on Panel
-                p.MouseDown += (s, e) => { SetActiveVideo(idx); if (e.Clicks == 2) HandleTileDoubleClick(idx); };
-                p.MouseMove += (s, e) =>
-                {
-                    // While a drag is active, moves go to drag handling; otherwise hovering syncs
-                    // the shared timeline.
-                    if (_dragActive) HandleMouseMove(idx);
-                    else HandleTileHoverTimelineSync(idx);
-                };
-                p.MouseUp += (s, e) => HandleMouseUp(idx);
-                p.MouseDoubleClick += (s, e) => HandleTileDoubleClick(idx);
-
-                // Mouse on VideoView child (so double-click works over video area too)
-                vv.MouseDown += (s, e) => { SetActiveVideo(idx); if (e.Clicks == 2) HandleTileDoubleClick(idx); };
-                vv.MouseMove += (s, e) =>
-                {
-                    if (_dragActive) HandleMouseMove(idx);
-                    else HandleTileHoverTimelineSync(idx);
-                };
-                vv.MouseUp += (s, e) => HandleMouseUp(idx);
-                vv.MouseDoubleClick += (s, e) => HandleTileDoubleClick(idx);
+                // Per-tile press, drag past 5 px (a drop on another tile moves the playback),
+                // double-click and the empty-tile placeholder, on the panel and on its video.
+                var slot = new VideoSlotState { index = idx, panel = p, videoView = vv, owner = this };
+                p.Paint += slot.OnPanelPaint;
+                p.MouseDown += slot.OnPanelMouseDown;
+                p.MouseMove += slot.OnPanelMouseMove;
+                p.MouseUp += slot.OnPanelMouseUp;
+                p.MouseDoubleClick += slot.OnPanelMouseDoubleClick;
+                vv.MouseDown += slot.OnVideoMouseDown;
+                vv.MouseMove += slot.OnVideoMouseMove;
+                vv.MouseUp += slot.OnVideoMouseUp;
+                vv.MouseDoubleClick += slot.OnVideoMouseDoubleClick;
 
                 // Close (X) button
                 var btn = new System.Windows.Forms.Button
@@ -160,8 +149,9 @@ namespace RenraTo
                 btn.BringToFront();
                 _closeBtns[idx] = btn;
 
-                // Keep button pinned to the tile’s top-right
-                p.Resize += (_, __) => btn.Location = new System.Drawing.Point(p.Width - btn.Width - 6, 6);
+                // Keep button pinned to the tile’s top-right (and re-centre the placeholder)
+                slot.closeButton = btn;
+                p.Resize += slot.OnPanelResize;
 
                 
                 // ---- Per-tile status label (top-left: Local / Device) ----
@@ -291,8 +281,8 @@ namespace RenraTo
                 // Preserve window + clock from source tile (critical for A↔D)
                 GetWindowAndClockForSlot(from, meta, out var windowBegin, out var windowEnd, out var clock, out var safeStart);
 
-                StopRecordFile(to, sendStop: true);
-                StopRecordFile(from, sendStop: true);
+                StopRecordFile(to);
+                StopRecordFile(from);
 
                 var destHwnd = GetScreenHwnd(to);
 
@@ -384,8 +374,8 @@ namespace RenraTo
                 // is lost.
                 GetWindowAndClockForSlot(to, metaTo, out var beginTo, out var endTo, out var clkTo, out var safeTo);
 
-                StopRecordFile(from, sendStop: true);
-                StopRecordFile(to, sendStop: true);
+                StopRecordFile(from);
+                StopRecordFile(to);
 
                 var hwndFrom = GetScreenHwnd(from);
                 var hwndTo = GetScreenHwnd(to);
@@ -505,8 +495,8 @@ namespace RenraTo
                 }
 
                 // Destination empty: move file to destination, clear source
-                StopRecordFile(to, sendStop: true);
-                StopRecordFile(from, sendStop: true);
+                StopRecordFile(to);
+                StopRecordFile(from);
 
                 // The file is replayed on the destination from its path after both tiles are
                 // stopped.
@@ -540,8 +530,8 @@ namespace RenraTo
                         return;
                     }
 
-                    StopRecordFile(from, sendStop: true);
-                    StopRecordFile(to, sendStop: true);
+                    StopRecordFile(from);
+                    StopRecordFile(to);
 
                     PlayLocalFile(from, pTo);
                     PlayLocalFile(to, pFrom);
@@ -575,8 +565,8 @@ namespace RenraTo
                 GetWindowAndClockForSlot(deviceSlot, meta, out var windowBegin, out var windowEnd, out var clock, out var safeStart);
 
                 // Stop both
-                StopRecordFile(localSlot, sendStop: true);
-                StopRecordFile(deviceSlot, sendStop: true);
+                StopRecordFile(localSlot);
+                StopRecordFile(deviceSlot);
 
                 // Move device playback to local slot
                 var dstHwnd = GetScreenHwnd(localSlot);

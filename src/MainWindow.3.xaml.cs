@@ -7,9 +7,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RenraTo.Models;
 using RenraTo.Services;
-using RenraTo.Services.Storage;
-using RenraTo.ViewModels;
-using RenraTo.Windows;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -151,49 +148,9 @@ namespace RenraTo
                 ToolTip = "Delete device"
             };
             deleteButton.Style = (Style)FindResource("SidebarSmallIconButton");
-            deleteButton.Click += (s, ev) =>
-            {
-                // Keeps the click from bubbling to the card's parents.
-                ev.Handled = true;
-                var result = _customMessageBox.Show(
-                    _languageService.Translate("DeleteDeviceMessage"),
-                    _languageService.Translate("txtAreYouSure"),
-                    P2Dialog.CustomMsgBox.CustomMsgBox.MessageBoxButton.YesNo
-                );
-
-                if (result == CustomDialogResult.Yes)
-                {
-                    _devicePoll.StopPolling(device.Ip);
-                    DeviceList.Children.Remove(deviceContainer);
-                    _preferences.SaveDeviceToRegistry(_devices.ToList());
-                    _devices.Remove(device);
-                    CancelPollingForZeroOneDevice();
-                    // The sidebar is rebuilt from the saved devices two seconds later.
-                    System.Threading.Tasks.Task.Run(async () => await System.Threading.Tasks.Task.Delay(2000))
-                        .ContinueWith(_ =>
-                        {
-                            // The continuation runs on a pool thread (TaskScheduler.Default), and
-                            // WPF elements may only be touched on the dispatcher thread.
-                            App.Current.Dispatcher.Invoke(() =>
-                            {
-                                // The window may have been closed during the two-second delay.
-                                if (App.MainWindow == null) return;
-                                App.MainWindow.LoadSavedDevices();
-                            });
-                        }, System.Threading.Tasks.TaskScheduler.Default);
-                    ResultsCSV _rcsv = new ResultsCSV(_db);
-                    var resultsDb = _results.Load();
-                    // CSV cleanup runs only when a results store loads; null means there is
-                    // nothing to strip.
-                    if (resultsDb != null)
-                    {
-                        Csv csv = _rcsv.TryLoadLatestForDevice(device.Ip, _preferences.MetricsEnabled());
-                        _rcsv.RemoveDeviceIpFromCsv(csv, device.Ip);
-                        _results.Save(resultsDb);
-                    }
-                    CancelPollingForZeroOneDevice();
-                }
-            };
+            // The state is completed (count, channel list, master box) before any click can come.
+            var sidebarState = new DeviceSidebarState { device = device, owner = this, masterCheckBox = masterCheckBox, expandButton = expandButton, selectedCount = selectedCount };
+            deleteButton.Click += sidebarState.OnDeleteClick;
             Grid.SetColumn(deleteButton, 4);
 
             headerPanel.Children.Add(masterCheckBox);
@@ -207,6 +164,7 @@ namespace RenraTo
             // and the expand handler search for. Renaming it here breaks all three. The panel is
             // only attached to the card when channels are expandable.
             channelsStack = new StackPanel { Margin = new Thickness(8, 0, 8, 8), Name = "ChannelsContainer" };
+            sidebarState.channelsStack = channelsStack;
 
             suppressMasterSync = false;
             
@@ -327,8 +285,8 @@ namespace RenraTo
                         }
                     };
 
-                    channelCheckBox.Checked += OnChannelChecked;
-                    channelCheckBox.Unchecked += OnChannelUnchecked;
+                    channelCheckBox.Checked += sidebarState.OnChannelChecked;
+                    channelCheckBox.Unchecked += sidebarState.OnChannelUnchecked;
 
                     channelsStack.Children.Add(channelItem);
 
@@ -339,55 +297,22 @@ namespace RenraTo
 
                 selectedCount.Text = $"0/{checkedCount} selected";
 
-                masterCheckBox.Checked += OnMasterChecked;
-                masterCheckBox.Unchecked += OnMasterUnchecked;
+                masterCheckBox.Checked += sidebarState.OnMasterChecked;
+                masterCheckBox.Unchecked += sidebarState.OnMasterUnchecked;
 
                 mainStack.Children.Add(channelsStack);
 
                 if (expandButton != null)
                 {
-                    expandButton.Click += (s, e) =>
-                    {
-                        e.Handled = true;
-
-                        var pairs = GetSelectedIpChannelPairs();
-                        var uniqueCount = pairs.Count; // counts pairs (devices × channels)
-
-                        // Starts at 1, then adds the channel rows of every device in the sidebar,
-                        // not only this one. Two devices with 4 and 8 rows give 13.
-                        int maxChannels = 1;
-
-                        foreach (var child in DeviceList.Children)
-                        {
-                            if (child is not Border deviceBorder)
-                                continue;
-
-                            if (deviceBorder.Child is not StackPanel dStack)
-                                continue;
-
-                            var channelContainer = dStack.Children
-                                .OfType<StackPanel>()
-                                .FirstOrDefault(sp => sp.Name == "ChannelsContainer");
-
-                            if (channelContainer == null)
-                                continue;
-
-                            var childCount = channelContainer.Children.OfType<Grid>().Count();
-
-                            // Add number of channels for this device
-                            maxChannels += childCount;
-                        }
-
-                        OpenChannelSelectorDialog(maxChannels, uniqueCount);
-                    };
+                    expandButton.Click += sidebarState.OnExpandClick;
                 }
             }
             else
             {
                 selectedCount.Text = "0/1 selected";
 
-                masterCheckBox.Checked += OnSimpleMasterChecked;
-                masterCheckBox.Unchecked += OnSimpleMasterUnchecked;
+                masterCheckBox.Checked += sidebarState.OnSingleChannelChecked;
+                masterCheckBox.Unchecked += sidebarState.OnSingleChannelUnchecked;
             }
 
             deviceContainer.Child = mainStack;

@@ -2,7 +2,6 @@ using LibVLCSharp.Shared;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Win32;
-using NetSdk;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -17,12 +16,8 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Controls.Ribbon;
 using System.Windows.Threading;
 using RenraTo.Controls;
-using RenraTo.Helpers;
-using RenraTo.Migration;
-using RenraTo.Migration.Config;
 using RenraTo.Models;
 using RenraTo.Services;
-using JfConfig = RenraTo.Migration.Config.Config;
 
 namespace RenraTo
 {

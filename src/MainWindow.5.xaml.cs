@@ -182,7 +182,7 @@ namespace RenraTo
                 {
                     // Local state and the button change only after the SDK call returns. A
                     // throwing call leaves them as they were.
-                    _svc.PausePlayback(handle, toPause: !paused);
+                    _svc.PausePlayback(handle, pause: !paused);
                     _isPaused[scr] = !paused;
                     // The button shows the action now available: "▶" after pausing, "⏸" after
                     // resuming.

@@ -277,54 +277,6 @@ namespace RenraTo
             }
         }
 
-        // Fire-and-forget with proper capture of recordFile + finalPath
-        private async Task StartDownloadAndTrackAsync(string devId, DownloadRequest req)
-        {
-            // The name is read once, before the background work, and the existence check
-            // afterwards uses this value.
-            string recordFile = req.FileName;
-
-            await Task.Run(() =>
-            {
-                try
-                {
-                    // A 30-minute timeout is set here for every download and replaces any value
-                    // the caller put on the request.
-                    req.DownloadTimeout = TimeSpan.FromMinutes(30);
-                    _svc.DownloadPlaybackFileAndWait(devId, req);
-                }
-                catch(Exception ex)
-                {
-                    // Failures are only logged. The continuation below still runs, and whether the
-                    // file exists decides what the user sees.
-                    _logger.LogError($"[Clip] Download error: {ex.Message}");
-                }
-            });
-
-            // After download & rename complete, just show button if file exists
-            await Dispatcher.InvokeAsync(() =>
-            {
-                // The progress bar is hidden whether the download succeeded or failed.
-                DownloadProgressBar.Visibility = Visibility.Collapsed;
-                DownloadProgressBar.IsIndeterminate = false;
-
-                // under DOWNLOADS folder
-                var downloadsDir = GetDownloadsFolder();
-                // Success is judged only by the file being present in the Downloads folder under
-                // the requested name.
-                var finalPath = Path.Combine(downloadsDir, recordFile);
-                if(File.Exists(finalPath))
-                {
-                    _activeDownloadPath = finalPath; // store final path ONLY
-                    OpenDownloadedBtn.Visibility = Visibility.Visible;
-                }
-                else
-                {
-                    MessageBox.Show("Download finished but file not found:\n" + finalPath);
-                }
-            });
-        }
-
         private void OpenDownloadedBtn_Click(object sender, RoutedEventArgs e)
         {
             try

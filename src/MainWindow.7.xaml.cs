@@ -151,7 +151,7 @@ namespace RenraTo
 
             int idx = GetSpeedIndexForScreen(screen);
             if (idx >= 0 && idx < _speedLevels.Length)
-                SpeedLabel.Text = _speedLevels[idx].Label;
+                SpeedLabel.Text = _speedLevels[idx].label;
             }
 
 
@@ -572,10 +572,10 @@ namespace RenraTo
                 // Save config via SDK (ignores empty/default "rtsp://")
                 var cfg = new RtspScreenConfig
                     {
-                    Screen1 = NullIfDefaultOrEmpty(RtspBox1.Text),
-                    Screen2 = NullIfDefaultOrEmpty(RtspBox2.Text),
-                    Screen3 = NullIfDefaultOrEmpty(RtspBox3.Text),
-                    Screen4 = NullIfDefaultOrEmpty(RtspBox4.Text)
+                    Screen1 = NormalizeRtspUrl(RtspBox1.Text),
+                    Screen2 = NormalizeRtspUrl(RtspBox2.Text),
+                    Screen3 = NormalizeRtspUrl(RtspBox3.Text),
+                    Screen4 = NormalizeRtspUrl(RtspBox4.Text)
                     };
 
                 // Only persist if at least one screen has content

@@ -21,6 +21,9 @@ public partial class MainWindow : Window
     // ─────────────────────────────────────────────────────────────
     private sealed partial class av
     {
+        public global::System.Windows.Controls.TextBlock footerLeft;
+        public global::System.Windows.Controls.Border footerBorder;
+        public global::System.ComponentModel.PropertyChangedEventHandler ml;
         internal void RefreshFooter()
         {
             ((global::System.Windows.Threading.DispatcherObject)global::System.Windows.Application.Current).Dispatcher.InvokeAsync(delegate ()
@@ -72,6 +75,99 @@ public partial class MainWindow : Window
         {
             this.RefreshFooter();
         }
+    }
+
+    /// <summary>
+    /// The downloads list under the title bar's downloads button: one row per DownloadManager entry
+    /// (name, status, progress, cancel) and a footer with the totals. Rows follow the collection as
+    /// entries are added and cleared.
+    /// </summary>
+    private global::System.Windows.Controls.Primitives.Popup BuildDownloadPopup()
+    {
+        var list = new StackPanel();
+        foreach (var entry in DownloadManager.Downloads)
+            list.Children.Add(BuildDownloadRow(entry));
+        DownloadManager.Downloads.CollectionChanged += (s, e) =>
+        {
+            if (e.OldItems != null)
+                foreach (DownloadEntry old in e.OldItems)
+                    list.Children.Remove(list.Children.OfType<Border>().FirstOrDefault(b => b.Tag == old));
+            if (e.NewItems != null)
+                foreach (DownloadEntry added in e.NewItems)
+                    list.Children.Add(BuildDownloadRow(added));
+        };
+
+        var footer = new av
+        {
+            footerLeft = new TextBlock { Foreground = global::System.Windows.Media.Brushes.LightGray, VerticalAlignment = VerticalAlignment.Center },
+            footerBorder = new Border { Padding = new Thickness(10, 6, 10, 6), BorderThickness = new Thickness(0, 1, 0, 0), BorderBrush = global::System.Windows.Media.Brushes.DimGray }
+        };
+        var clear = new Button { Content = "Clear finished", Padding = new Thickness(8, 2, 8, 2) };
+        clear.Click += (s, e) => DownloadManager.ClearFinished();
+        var footerPanel = new DockPanel();
+        DockPanel.SetDock(clear, Dock.Right);
+        footerPanel.Children.Add(clear);
+        footerPanel.Children.Add(footer.footerLeft);
+        footer.footerBorder.Child = footerPanel;
+        DownloadManager.Downloads.CollectionChanged += footer.OnDownloadsCollectionChanged;
+        DownloadManager.Downloads.CollectionChanged += footer.OnDownloadsAdded;
+        foreach (var entry in DownloadManager.Downloads)
+            entry.PropertyChanged += footer.ml ??= footer.OnEntryPropertyChanged;
+        footer.RefreshFooter();
+
+        var panel = new DockPanel { Width = 380 };
+        var header = new TextBlock { Text = "Downloads", Foreground = global::System.Windows.Media.Brushes.White, FontWeight = FontWeights.SemiBold, Margin = new Thickness(10, 8, 10, 8) };
+        DockPanel.SetDock(header, Dock.Top);
+        DockPanel.SetDock(footer.footerBorder, Dock.Bottom);
+        panel.Children.Add(header);
+        panel.Children.Add(footer.footerBorder);
+        panel.Children.Add(new ScrollViewer { Content = list, MaxHeight = 360, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+
+        return new global::System.Windows.Controls.Primitives.Popup
+        {
+            Child = new Border { Child = panel, Background = new global::System.Windows.Media.SolidColorBrush(global::System.Windows.Media.Color.FromRgb(15, 23, 42)), BorderBrush = global::System.Windows.Media.Brushes.DimGray, BorderThickness = new Thickness(1) },
+            PlacementTarget = this,
+            Placement = global::System.Windows.Controls.Primitives.PlacementMode.Relative,
+            HorizontalOffset = Math.Max(0, ActualWidth - 400),
+            VerticalOffset = 40,
+            StaysOpen = false
+        };
+    }
+
+    private Border BuildDownloadRow(DownloadEntry entry)
+    {
+        var row = new DownloadRowState
+        {
+            entry = entry,
+            owner = this,
+            rowBorder = new Border { Tag = entry, Padding = new Thickness(10, 6, 10, 6), Background = global::System.Windows.Media.Brushes.Transparent },
+            statusLabel = new TextBlock { FontSize = 11 },
+            progressBar = new ProgressBar { Height = 4, Maximum = 100, Margin = new Thickness(0, 4, 0, 0) },
+            actionBtn = new Button { Width = 26, Height = 26, BorderThickness = new Thickness(0), Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center }
+        };
+        row.statusLabel.SetBinding(TextBlock.TextProperty, new global::System.Windows.Data.Binding(nameof(DownloadEntry.Status)) { Source = entry });
+        row.progressBar.SetBinding(global::System.Windows.Controls.Primitives.RangeBase.ValueProperty, new global::System.Windows.Data.Binding(nameof(DownloadEntry.Progress)) { Source = entry });
+
+        var text = new StackPanel();
+        text.Children.Add(new TextBlock { Text = entry.FileName, Foreground = global::System.Windows.Media.Brushes.White, TextTrimming = TextTrimming.CharacterEllipsis });
+        text.Children.Add(row.statusLabel);
+        text.Children.Add(row.progressBar);
+        var content = new DockPanel();
+        DockPanel.SetDock(row.actionBtn, Dock.Right);
+        content.Children.Add(row.actionBtn);
+        content.Children.Add(text);
+        row.rowBorder.Child = content;
+
+        row.rowBorder.MouseEnter += row.OnRowMouseEnter;
+        row.rowBorder.MouseLeave += row.OnRowMouseLeave;
+        row.actionBtn.Click += row.OnActionClick;
+        entry.PropertyChanged += row.OnActionEntryPropertyChanged;
+        entry.PropertyChanged += row.OnProgressEntryPropertyChanged;
+        entry.PropertyChanged += row.OnStatusEntryPropertyChanged;
+        row.UpdateActionButton();
+        row.UpdateProgressBarColor();
+        row.UpdateStatusColor();
+        return row.rowBorder;
     }
 
     private sealed class DownloadRowState

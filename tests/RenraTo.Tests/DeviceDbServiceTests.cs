@@ -31,6 +31,17 @@ namespace RenraTo.Tests
             Assert.Equal(byEmail.Id, byName!.Id);
         }
 
+        [Fact]
+        public void InsertRegistration_RefusesAnEmailAlreadyTakenAsAConstraintError()
+        {
+            // RegistrationWindow shows "email already exists" for exactly this error code.
+            var taken = NewAccount("Layer1");
+
+            var ex = Assert.Throws<SqliteException>(() => DeviceDbService.InsertRegistration(
+                new RegistrationRow { Username = "other", Email = taken.Email, Password = "h1" }));
+            Assert.Equal(19, ex.SqliteErrorCode);
+        }
+
         // Inserts an account with a unique name (the database is shared by the whole run) and
         // returns it as the login reads it.
         private static RegistrationRow NewAccount(string security, string password = "h0")
