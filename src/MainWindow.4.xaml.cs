@@ -123,7 +123,7 @@ namespace RenraTo
 
                         var req = new SearchRecordingsRequest
                         {
-                            Channel = new List<int> { ch },
+                            Channel = new List<int> { ch - 1 }, // 0-based for the SDK
                             BeginTime = hiddenBegin.ToString("yyyy-MM-dd HH:mm:ss"),
                             EndTime = hiddenEnd.ToString("yyyy-MM-dd HH:mm:ss"),
                             ReqType = reqTypeForSdk?.ToString()
@@ -451,7 +451,7 @@ namespace RenraTo
                 {
                     BeginTime = t.ToString("yyyy-MM-dd HH:mm:ss"),
                     EndTime = end.ToString("yyyy-MM-dd HH:mm:ss"),
-                    Channel = ch,
+                    Channel = ch - 1, // 0-based for the SDK
                     FileName = ""   // time-based route like sync seek
                 };
 
@@ -577,7 +577,7 @@ namespace RenraTo
                         {
                             BeginTime = t.ToString("yyyy-MM-dd HH:mm:ss"),
                             EndTime = end.ToString("yyyy-MM-dd HH:mm:ss"),
-                            Channel = ch,
+                            Channel = ch - 1, // 0-based for the SDK
                             FileName = ""
                         };
 

@@ -501,15 +501,17 @@ namespace RenraTo
 
             int elapsedSec = (int)Math.Max(0, elapsed.TotalSeconds);
 
-            StartTimeText.Text = elapsed.ToString(@"hh\:mm\:ss");
-            EndTimeText.Text = "LIVE";
-
             SeekSlider.Minimum = 0;
             SeekSlider.Maximum = 100; //  visual candle look
             // The slider is a moving indicator, not a stream position. It rises one step per
             // elapsed second and then wraps. For example, 250 s elapsed gives 250 % 101 = 48.
             // Using 101 lets the value reach the Maximum of 100 before it wraps to 0.
             SeekSlider.Value = elapsedSec % 101;
+
+            // Written after the slider, whose ValueChanged resets these labels for a slot with no
+            // recording window.
+            StartTimeText.Text = elapsed.ToString(@"hh\:mm\:ss");
+            EndTimeText.Text = "LIVE";
             }
         //------------RTSP BUTTONS---------
 
@@ -552,6 +554,18 @@ namespace RenraTo
                     MessageBox.Show(
                         "Please enter at least one RTSP URL.",
                         "No URLs",
+                        MessageBoxButton.OK,
+                        MessageBoxImage.Warning
+                    );
+                    return;
+                    }
+
+                // The same stream may not play on two tiles.
+                if (HasDuplicateRtsp(out var dupUrl))
+                    {
+                    MessageBox.Show(
+                        $"This RTSP URL is entered in more than one box:\n{MaskUrlCredentials(dupUrl)}",
+                        "Duplicate RTSP",
                         MessageBoxButton.OK,
                         MessageBoxImage.Warning
                     );
@@ -759,6 +773,17 @@ namespace RenraTo
                 // Setting this to 0 makes UpdateRtspSliderForActiveScreen restart the elapsed-time
                 // display on its next refresh.
                 _rtspStartTicks[screenIndex] = 0; // Reset RTSP timer
+                // The live time and slider follow the active tile while it plays RTSP.
+                if (_rtspUiTimer == null)
+                    {
+                    _rtspUiTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+                    _rtspUiTimer.Tick += (s, e) =>
+                    {
+                        if (_playbackType.GetValueOrDefault(_activeScreenIndex) == PlaybackType.RtspStream)
+                            UpdateRtspSliderForActiveScreen();
+                    };
+                    }
+                _rtspUiTimer.Start();
                 _playbackType[screenIndex] = PlaybackType.RtspStream; // Mark as RTSP
                 // For RTSP slots this array holds the stream URL. Readers must check _playbackType
                 // before treating the value as a file path.

@@ -175,8 +175,11 @@ namespace RenraTo
             // Core.Initialize must run before the first LibVLC instance is created, because it
             // loads the native libvlc libraries.
             _libVLC = new LibVLC();
+            // The plain player (Storage panel) plays into its own view.
+            _mp = new LibVLCSharp.Shared.MediaPlayer(_libVLC);
+            PlainVideoView.MediaPlayer = _mp;
            
-            InitRenderHosts();
+            EnsureRenderHosts();
        
             LoadSavedDevices();
 
@@ -229,6 +232,7 @@ namespace RenraTo
             _uiTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(50) };
             _uiTimer.Tick += UiTick_UpdatePlaybackUi;
             _uiTimer.Tick += UiTick_UpdatePlaybackUifourrow;
+            _uiTimer.Tick += (s, e) => UpdatePlainPlayerUI();
             _uiTimer.Start();
 
             // Seeds the elapsed-time base for all four tiles so the first tick's dt is small.

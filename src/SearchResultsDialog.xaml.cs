@@ -904,7 +904,7 @@ namespace RenraTo
                     FileName = "",
                     BeginTime = item.StartTime,
                     EndTime = item.EndTime,
-                    Channel = channel,
+                    Channel = channel - 1, // 0-based for the SDK
                     StreamType = 0 // main stream
                 };
 
