@@ -126,10 +126,8 @@ public partial class MainWindow : Window
         return new global::System.Windows.Controls.Primitives.Popup
         {
             Child = new Border { Child = panel, Background = new global::System.Windows.Media.SolidColorBrush(global::System.Windows.Media.Color.FromRgb(15, 23, 42)), BorderBrush = global::System.Windows.Media.Brushes.DimGray, BorderThickness = new Thickness(1) },
-            PlacementTarget = this,
-            Placement = global::System.Windows.Controls.Primitives.PlacementMode.Relative,
-            HorizontalOffset = Math.Max(0, ActualWidth - 400),
-            VerticalOffset = 40,
+            // Opens under the pointer, which is on the downloads button.
+            Placement = global::System.Windows.Controls.Primitives.PlacementMode.MousePoint,
             StaysOpen = false
         };
     }
