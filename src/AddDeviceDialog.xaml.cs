@@ -56,7 +56,8 @@ namespace RenraTo
             string ip = IpTextBox.Text.Trim();
             string port = "34567";
             string username = UsernameTextBox.Text.Trim();
-            string password = PasswordBox.Password;
+            // The password is read from whichever box is showing.
+            string password = _isPasswordVisible ? passwordTextBox.Text : PasswordBox.Password;
             bool productSelected = ProductComboBox.SelectedIndex > 0;
             int selectedTypeIndex = DeviceTypeComboBox.SelectedIndex;
 

@@ -18,7 +18,9 @@ namespace RenraTo
         public App()
         {
 
+            // Settings are read from the program's own folder, wherever it is started from.
             HostApp = Host.CreateDefaultBuilder()
+                .UseContentRoot(AppContext.BaseDirectory)
                 .ConfigureServices((services) =>
                 {
                     services.AddHttpClient();

@@ -64,8 +64,9 @@ namespace RenraTo
                 long lastSize = 0;
                 int stuckPolls = 0;
                 var sw = Stopwatch.StartNew();
-                bool hasApi = false;
-                Func<int>? apiPoll = null;
+                // The service reports the recorder's progress for the download just started.
+                bool hasApi = true;
+                Func<int>? apiPoll = () => _svc.GetDownloadProgress(resp.DownloadHandle);
 
                 while (!ct.IsCancellationRequested)
                 {

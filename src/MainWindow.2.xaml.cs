@@ -308,11 +308,12 @@ namespace RenraTo
                 _lastTickUtc[to] = DateTime.UtcNow;
                 _isPaused[to] = false;
 
-                // ── Audio: transfer slot audio handle to new screen; mute old screen ──
+                // ── Audio: move slot audio to new screen; the old screen keeps none ──
                 if (_audio.TryGetValue(from, out var audioSlot))
                 {
                     audioSlot.Handle = (int)newPb.PlaybackHandle;
                     _audio[to] = audioSlot;
+                    _audio.Remove(from);
                     ApplyVolumeToSlot(to);
                 }
 

@@ -123,7 +123,7 @@ namespace RenraTo
 
                         var req = new SearchRecordingsRequest
                         {
-                            Channel = new List<int> { ch - 1 }, // 0-based for the SDK
+                            Channel = new List<int> { ch > 0 ? ch - 1 : 0 }, // 0-based for the SDK; 0 (AllCh) stays 0
                             BeginTime = hiddenBegin.ToString("yyyy-MM-dd HH:mm:ss"),
                             EndTime = hiddenEnd.ToString("yyyy-MM-dd HH:mm:ss"),
                             ReqType = reqTypeForSdk?.ToString()
@@ -267,6 +267,7 @@ namespace RenraTo
                             _lastPlayback[sIdx] = pb;
 
                             MarkPlaying(sIdx, true);
+                            UpdateButtonVisibilityForActiveScreen(_activeScreenIndex);
 
                             // init + apply volume state
                             _audio[sIdx] = new SlotAudio
@@ -349,6 +350,7 @@ namespace RenraTo
                         _lastPlayback[sIdx] = pb;
 
                         MarkPlaying(sIdx, true);
+                        UpdateButtonVisibilityForActiveScreen(_activeScreenIndex);
 
                         // init + apply volume state
                         _audio[sIdx] = new SlotAudio
@@ -451,7 +453,7 @@ namespace RenraTo
                 {
                     BeginTime = t.ToString("yyyy-MM-dd HH:mm:ss"),
                     EndTime = end.ToString("yyyy-MM-dd HH:mm:ss"),
-                    Channel = ch - 1, // 0-based for the SDK
+                    Channel = ch > 0 ? ch - 1 : 0, // 0-based for the SDK; 0 (AllCh) stays 0
                     FileName = ""   // time-based route like sync seek
                 };
 
@@ -577,7 +579,7 @@ namespace RenraTo
                         {
                             BeginTime = t.ToString("yyyy-MM-dd HH:mm:ss"),
                             EndTime = end.ToString("yyyy-MM-dd HH:mm:ss"),
-                            Channel = ch - 1, // 0-based for the SDK
+                            Channel = ch > 0 ? ch - 1 : 0, // 0-based for the SDK; 0 (AllCh) stays 0
                             FileName = ""
                         };
 

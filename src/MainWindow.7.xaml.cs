@@ -902,7 +902,7 @@ namespace RenraTo
 
                 var otherN = norm(other.Text);
                 if (string.IsNullOrWhiteSpace(otherN) ||
-                    otherN.Equals("rtsp://"))
+                    otherN.Equals("rtsp:"))
                     continue;
 
                 if (otherN == curN)
@@ -966,7 +966,7 @@ namespace RenraTo
                 if (cb == null) continue;
 
                 var n = norm(cb.Text);
-                if (string.IsNullOrWhiteSpace(n) || n == "rtsp://") continue;
+                if (string.IsNullOrWhiteSpace(n) || n == "rtsp:") continue;
 
                 items.Add(n);
                 }

@@ -730,11 +730,15 @@ public partial class MainWindow : Window
             {
                 // The master box is checked only when every counted channel is checked. With zero
                 // channels it stays unchecked, so an empty device never shows as fully selected.
+                // The flag keeps the master handlers from fanning this value out to the channels.
+                this.suppressMasterSync = true;
                 this.masterCheckBox.IsChecked = new bool?(num2 > 0 && num == num2);
+                this.suppressMasterSync = false;
             }
         }
         internal void OnMasterChecked(global::System.Object s, global::System.Windows.RoutedEventArgs e)
         {
+            if (this.suppressMasterSync) return;
             // While the master box fans its value out, each child's Checked or Unchecked event
             // calls UpdateSelectionCount. Without this flag, the first child changed would make
             // the count partial and reset the master box mid-loop. That would fire the opposite
@@ -755,6 +759,7 @@ public partial class MainWindow : Window
         }
         internal void OnMasterUnchecked(global::System.Object s, global::System.Windows.RoutedEventArgs e)
         {
+            if (this.suppressMasterSync) return;
             // Same guard as OnMasterChecked, so the count does not reset the master box while the
             // children are being cleared one by one.
             this.suppressMasterSync = true;

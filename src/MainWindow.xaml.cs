@@ -634,6 +634,8 @@ namespace RenraTo
                 _currentHost = host;
                 // Remembered so ExitFullscreen can put the host back into this tile.
                 _originalBorderOfCurrentHost = border;
+                _fullscreenIndex = index;
+                _isFullscreen = true;
             }
             catch (Exception ex)
             {
@@ -648,6 +650,8 @@ namespace RenraTo
         private void ExitFullscreen()
         {   // Restore the grid icon when called:
             FullscreenBtn.Content = "☐";   // restore icon
+            _isFullscreen = false;
+            _fullscreenIndex = -1;
             if (_currentHost == null || _originalBorderOfCurrentHost == null)
             {
                 Overlay.Visibility = Visibility.Collapsed;

@@ -560,7 +560,7 @@ namespace RenraTo
                     FileName = "", // but not used for historical
                     BeginTime = item.StartTime,
                     EndTime = item.EndTime,
-                    Channel = channel -1,     // 0-based channel
+                    Channel = channel > 0 ? channel - 1 : 0,     // 0-based channel; 0 or less maps to 0
                     StreamType = 0     // main stream
                 };
 
@@ -904,7 +904,7 @@ namespace RenraTo
                     FileName = "",
                     BeginTime = item.StartTime,
                     EndTime = item.EndTime,
-                    Channel = channel - 1, // 0-based for the SDK
+                    Channel = channel > 0 ? channel - 1 : 0, // 0-based for the SDK; 0 or less maps to 0
                     StreamType = 0 // main stream
                 };
 
