@@ -39,8 +39,8 @@ namespace RenraTo
         }
 
         /// <summary>
-        /// Only one download is tracked at a time. Tracking ends when the bar reaches 100, when the
-        /// file stops growing, or when the token is cancelled.
+        /// Only one download is tracked at a time. Tracking ends when the recorder's progress
+        /// reaches 100, or when the token is cancelled.
         /// </summary>
         private async Task StartDownloadAndTrackAsync(string devId, DownloadRequest req)
         {
