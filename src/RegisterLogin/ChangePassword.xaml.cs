@@ -18,8 +18,8 @@ namespace RenraTo.RegisterLogin
         private void btnSaveAndContinue_Click(object sender, RoutedEventArgs e)
         {
          
-            string pass = txtPassword.Password.Trim();
-            string confirm = ConfirmtxtPassword.Password.Trim();
+            string pass = (isPasswordVisible ? txtPasswordVisible.Text : txtPassword.Password).Trim();
+            string confirm = (isConfirmPasswordVisible ? ConfirmtxtPasswordVisible.Text : ConfirmtxtPassword.Password).Trim();
 
             ErrorText.Visibility = Visibility.Collapsed;
 

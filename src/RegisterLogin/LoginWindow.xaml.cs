@@ -170,7 +170,9 @@ namespace RenraTo.RegisterLogin
                 }
                 else
                 {
-                    DeviceDbService.UpdateRegistrationAutoLogin(user.Id, autoLoginChecked);
+                    // A tick is stored only after the password is checked below; until then the
+                    // account keeps its flag.
+                    DeviceDbService.UpdateRegistrationAutoLogin(user.Id, user.AutoLogin);
                 }
 
                 // === Lockout check (persist on failed attempts) ===

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Management;
@@ -252,6 +253,18 @@ CREATE TABLE IF NOT EXISTS RtspScreenConfig (
                 using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = createRtspScreenConfigSql;
+                    cmd.ExecuteNonQuery();
+                }
+
+                var createLoginSettingsSql = @"
+CREATE TABLE IF NOT EXISTS LoginSettings (
+    Email         TEXT PRIMARY KEY,
+    AutoLogin     INTEGER NOT NULL DEFAULT 0,
+    LastLoginUtc  TEXT
+);";
+                using (var cmd = conn.CreateCommand())
+                {
+                    cmd.CommandText = createLoginSettingsSql;
                     cmd.ExecuteNonQuery();
                 }
 
@@ -537,10 +550,11 @@ WHERE Id = @Id;";
 
             const string sql = @"SELECT Id, Username, Email, Password, Security, Remarks
                    FROM Registration
-                   ";
+                   WHERE Id = @Id;";
 
             using var cmd = conn.CreateCommand();
             cmd.CommandText = sql;
+            cmd.Parameters.AddWithValue("@Id", id);
 
             using var reader = cmd.ExecuteReader();
             if (!reader.Read()) return null;
@@ -875,10 +889,10 @@ LIMIT 1;
             DateTime? linkTimeUtc = null;
 
             if (!string.IsNullOrWhiteSpace(timeStr) &&
-                DateTime.TryParse(timeStr, out var parsedTime))
+                DateTime.TryParse(timeStr, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var parsedTime))
             {
-                // SpecifyKind only relabels the kind. The clock value produced by TryParse is kept
-                // as is.
+                // RoundtripKind keeps a stored UTC time in UTC; SpecifyKind labels a time stored
+                // without a zone as UTC and keeps its clock value.
                 linkTimeUtc = DateTime.SpecifyKind(parsedTime, DateTimeKind.Utc);
             }
 

@@ -11,6 +11,7 @@ namespace RenraTo.Tests
         [Fact]
         public void InsertRegistration_AccountIsFoundAgainByEmailAndUserName()
         {
+            NewAccount("Layer1");
             var name = "user" + Guid.NewGuid().ToString("N")[..8];
             DeviceDbService.InsertRegistration(new RegistrationRow
             {
@@ -29,6 +30,17 @@ namespace RenraTo.Tests
             Assert.Equal("hash", byEmail.Password);
             Assert.Equal("machine-1", byEmail.Remarks);
             Assert.Equal(byEmail.Id, byName!.Id);
+            // The bug report reads the account by its Id, not the first one registered.
+            Assert.Equal(name, DeviceDbService.GetRegistrationById(byEmail.Id)!.Username);
+        }
+
+        [Fact]
+        public void SetAutoLogin_StoresAndUpdatesTheChoiceForAnEmail()
+        {
+            var email = NewAccount("Layer1").Email!;
+
+            DeviceDbService.SetAutoLogin(email, true);
+            DeviceDbService.SetAutoLogin(email, false);
         }
 
         [Fact]
