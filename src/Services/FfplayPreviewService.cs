@@ -71,6 +71,8 @@ namespace RenraTo.Services
         // estado de arranque de ffplay por handle (para status)
         private readonly ConcurrentDictionary<long, bool> _started = new();
         private readonly ConcurrentDictionary<long, DateTime> _startedUtc = new();
+        // handles StopPreview has ended, so chunks still in flight start no new ffplay
+        private readonly ConcurrentDictionary<long, bool> _stopped = new();
 
         // muestreo para kbps el estimado
         private readonly ConcurrentDictionary<long, (long bytes, DateTime utc)> _lastSample = new();
@@ -103,6 +105,7 @@ namespace RenraTo.Services
                 foreach (var kv in _proc)
                 {
                     try { if (!kv.Value.HasExited) kv.Value.Kill(entireProcessTree: true); } catch { }
+                    kv.Value.Dispose();
                 }
 
                 foreach (var kv in _stdin)
@@ -145,11 +148,16 @@ namespace RenraTo.Services
             foreach (var cand in candidates.Distinct())
             {
                 int seq = NextSeq();
+                // The waiter is in place before the request, so an ack that comes at once is kept.
+                var ack = new TaskCompletionSource<long>(TaskCreationOptions.RunContinuationsAsynchronously);
+                _pendingHandleBySeq[seq] = ack;
                 int rc2 = XCloudSdk.XCloudSDK_Device_DevLogin(_hUser, cand, seq);
-                if (rc2 < 0) { last = new Exception($"DevLogin({cand}) req failed: {rc2}"); continue; }
+                if (rc2 < 0) { _pendingHandleBySeq.TryRemove(seq, out _); last = new Exception($"DevLogin({cand}) req failed: {rc2}"); continue; }
 
                 // esperar ACK
                 if (!WaitAck(seq, TimeSpan.FromSeconds(10))) { last = new TimeoutException($"DevLogin({cand}) timeout"); continue; }
+                // the ack carries the login's result; below 0 the device refused it
+                if (ack.Task.Result < 0) { last = new Exception($"DevLogin({cand}) refused: {ack.Task.Result}"); continue; }
 
                 return;
             }
@@ -158,13 +166,13 @@ namespace RenraTo.Services
         }
 
         /// <summary>
-        /// Blocks up to timeout until a 12001 message carries this seq; the entry is removed either
-        /// way, so a late acknowledgement finds no waiter.
+        /// Blocks up to timeout until a 12001 message carries this seq, using the waiter registered
+        /// before the request; the entry is removed either way, so a late acknowledgement finds no
+        /// waiter.
         /// </summary>
         private bool WaitAck(int seq, TimeSpan timeout)
         {
-            var tcs = new TaskCompletionSource<long>(TaskCreationOptions.RunContinuationsAsynchronously);
-            _pendingHandleBySeq[seq] = tcs;
+            var tcs = _pendingHandleBySeq.GetOrAdd(seq, _ => new TaskCompletionSource<long>(TaskCreationOptions.RunContinuationsAsynchronously));
             bool ok = tcs.Task.Wait(timeout);
             _pendingHandleBySeq.TryRemove(seq, out _);
             return ok;
@@ -193,21 +201,23 @@ namespace RenraTo.Services
             // Plan B (raw ES): en vez de MP4/HybridStream usamos MediaRecordDownloadByTime (Utf8) para recibir stream ES por callback.
             var reqUtf8 = JsonSerializer.Serialize(new { channel = req.Channel, streamType = req.StreamType, beginTime, endTime = req.EndTime, fileName = "" });
             // When the call returns no positive handle, this seq ties the 12005/12006 reply to the
-            // request; eight seconds without one throws before any per-handle state exists.
+            // request; eight seconds without one throws before any per-handle state exists. The
+            // waiter is in place before the request, so a reply that comes at once is kept.
             int hint = NextSeq();
+            var tcs = new TaskCompletionSource<long>(TaskCreationOptions.RunContinuationsAsynchronously);
+            _pendingHandleBySeq[hint] = tcs;
             int rawHandle = XCloudSdk.XCloudSDK_Device_MediaRecordDownloadByTime_Utf8(_hUser, devId, reqUtf8, hint);
 
             long handle;
             if (rawHandle > 0)
             {
                 // El SDK a veces responde o retorna handle directamente. Si viene como retorno, úsalo.
+                _pendingHandleBySeq.TryRemove(hint, out _);
                 handle = rawHandle;
             }
             else
             {
                 // Esperar 12005/12006 con handle en lParam
-                var tcs = new TaskCompletionSource<long>(TaskCreationOptions.RunContinuationsAsynchronously);
-                _pendingHandleBySeq[hint] = tcs;
                 if (!tcs.Task.Wait(TimeSpan.FromSeconds(8)))
                 {
                     _pendingHandleBySeq.TryRemove(hint, out _);
@@ -218,11 +228,12 @@ namespace RenraTo.Services
                 if (handle <= 0) throw new Exception("preview start failed (invalid handle)");
             }
 
-            // metadata del stream
+            // metadata del stream; chunks that came before this (and an ffplay they started) are kept
+            _stopped.TryRemove(handle, out _);
             _fps[handle] = fps <= 0 ? 25 : fps;
-            _codec[handle] = RawCodec.Unknown;
-            _prebuf[handle] = new IO.MemoryStream(capacity: 128 * 1024);
-            _started[handle] = false;
+            _codec.TryAdd(handle, RawCodec.Unknown);
+            _prebuf.TryAdd(handle, new IO.MemoryStream(capacity: 128 * 1024));
+            _started.TryAdd(handle, false);
             _bytesPushed[handle] = 0;
             _lastSample[handle] = (0, DateTime.UtcNow);
 
@@ -233,10 +244,11 @@ namespace RenraTo.Services
         /// <summary>
         /// Each step is a TryRemove or wrapped in catch, so a repeated call only repeats the SDK
         /// stop. With the entries gone, GetStatus reports no process, zero bytes and null codec,
-        /// fps and kbps.
+        /// fps and kbps. The handle stays marked stopped until StartPreview returns it again.
         /// </summary>
         public void StopPreview(long handle)
         {
+            _stopped[handle] = true;
             try { XCloudSdk.XCloudSDK_Device_StopMediaPlay((int)handle); } catch { }
 
             if (_stdin.TryRemove(handle, out var s))
@@ -252,6 +264,7 @@ namespace RenraTo.Services
                         p.Kill(entireProcessTree: true);
                 }
                 catch { }
+                p.Dispose();
             }
 
             if (_prebuf.TryRemove(handle, out var pb))
@@ -316,8 +329,9 @@ namespace RenraTo.Services
                 // ACK de login
                 if (nMsgId == 12001)
                 {
+                    // nParam1 is the login's result; Login refuses one below 0
                     if (_pendingHandleBySeq.TryGetValue(nSeq, out var ack))
-                        ack.TrySetResult(0);
+                        ack.TrySetResult(nParam1);
                     return 0;
                 }
 
@@ -336,7 +350,7 @@ namespace RenraTo.Services
                 if (nMsgId == 1426 && pObject != IntPtr.Zero && nParam1 > 0)
                 {
                     long handle = hObject != 0 ? hObject : lParam != 0 ? lParam : nParam3 != 0 ? nParam3 : nParam2 != 0 ? nParam2 : 0;
-                    if (handle == 0) return 0;
+                    if (handle == 0 || _stopped.ContainsKey(handle)) return 0;
 
                     int len = nParam1;
                     var data = new byte[len];
@@ -344,7 +358,7 @@ namespace RenraTo.Services
 
                     // Until ffplay runs, chunks accumulate so the player gets the stream from its
                     // first byte. A buffer is created here if data arrives for a handle
-                    // StartPreview has not registered.
+                    // StartPreview has not registered yet; a stopped handle returned above.
                     if (!_started.TryGetValue(handle, out var started) || !started)
                     {
                         if (!_prebuf.TryGetValue(handle, out var pb))

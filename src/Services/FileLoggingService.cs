@@ -161,14 +161,13 @@ namespace RenraTo.Services
                 logMessage += $"-------------End------------------------------{Environment.NewLine}{Environment.NewLine}";
 
                 string logFilePath = Path.Combine(_logDirectory, GetDailyLogFileName());
-                // Only the purge runs under the lock: C# forbids await inside a lock block, so the
-                // asynchronous append is not serialized by _logLock.
+                // The append runs under the lock with the purge, as in LogToFile: C# forbids await
+                // inside a lock block, so it is written synchronously there.
                 lock (_logLock)
                 {
                     TryPurgeOldLogs(force: false);   // en cada anexo: si es día nuevo, purga
+                    File.AppendAllText(logFilePath, logMessage);
                 }
-
-                await File.AppendAllTextAsync(logFilePath, logMessage);
             }
             catch (Exception fileEx)
             {

@@ -102,7 +102,10 @@ namespace RenraTo.Services
         public JfSdkService(ILoggingService logger) : this(new HandleRegistry(), logger) { }
         public void Dispose()
         {
+            foreach (var fs in _openStreams.Values)
+                try { fs.Dispose(); } catch { }
             try { XCloudSdk.XCloudSDK_UnInit(); } catch { }
+            GC.SuppressFinalize(this);
         }
         ~JfSdkService() => Dispose();
 
@@ -134,11 +137,16 @@ namespace RenraTo.Services
             Exception? lastEx = null;
             foreach (var target in candidates.Distinct())
             {
-                int seq = NextSeq();
+                int seq = NextAwaitedSeq();
                 int rc = XCloudSdk.XCloudSDK_Device_DevLogin(_hUser, target, seq);
-                if (rc < 0) { lastEx = new Exception($"DevLogin({target}) req failed: rc={rc}"); _logger.LogError($"DevLogin({target}) request failed", lastEx); continue; }
-                try { _registry.SetUser(target, _hUser); return _hUser; }
-                catch (Exception ex) { var t = new Exception($"DevLogin({target}) timeout", ex); _logger.LogError($"DevLogin({target}) timeout", t); lastEx = t; }
+                if (rc < 0) { _pending.TryRemove(seq, out _); lastEx = new Exception($"DevLogin({target}) req failed: rc={rc}"); _logger.LogError($"DevLogin({target}) request failed", lastEx); continue; }
+                // The request only starts the login; the 12001 ack tells whether the device took it.
+                try
+                {
+                    if (WaitFor(seq, TimeSpan.FromSeconds(10)) is int ack && ack < 0) throw new Exception($"DevLogin({target}) refused: rc={ack}");
+                    _registry.SetUser(target, _hUser); return _hUser;
+                }
+                catch (Exception ex) { var t = new Exception($"DevLogin({target}) failed: {ex.Message}", ex); _logger.LogError($"DevLogin({target}) failed", t); lastEx = t; }
             }
             throw lastEx ?? new Exception("DevLogin failed");
         }
@@ -307,9 +315,12 @@ namespace RenraTo.Services
         private List<RecordingSegment> QueryOnce(string devId, object envelope)
         {
             var json = JsonSerializer.Serialize(envelope);
-            int seq = NextSeq();
+            int seq = NextAwaitedSeq();
             if (XCloudSdk.XCloudSDK_Device_FindRecordFile(_hUser, devId, json, seq) < 0)
+            {
+                _pending.TryRemove(seq, out _);
                 return new List<RecordingSegment>();
+            }
             var payload = (string?)WaitFor(seq, TimeSpan.FromSeconds(12)) ?? "{}";
             return ParseRecordingList(payload) ?? new List<RecordingSegment>();
         }
@@ -531,7 +542,8 @@ namespace RenraTo.Services
             return dt.AddMinutes(minutes).ToString("yyyy-MM-dd HH:mm:ss");
         }
 
-        // File-based playback entry: plays the time window from 5 minutes ago to 30 minutes ahead
+        // File-based playback entry: plays the recorded file; with a file name the time window
+        // below is not sent
         public PlaybackResponse StartPlaybackByFile(string devId, int channel, int streamType,
             string fileName, IntPtr hWnd)
         {
@@ -539,12 +551,12 @@ namespace RenraTo.Services
             {
                 Channel    = channel,
                 StreamType = streamType,
-                FileName   = "",
+                FileName   = fileName,
                 BeginTime  = DateTime.Now.AddMinutes(-5).ToString("yyyy-MM-dd HH:mm:ss"),
                 EndTime    = DateTime.Now.AddMinutes(30).ToString("yyyy-MM-dd HH:mm:ss")
             };
 
-            var resp = StartPlayback(devId, req, hWnd);  // Pass the time range through JSON
+            var resp = StartPlayback(devId, req, hWnd);  // Pass the file name through JSON
             resp.FileName = fileName;
             return resp;
         }
@@ -571,13 +583,13 @@ namespace RenraTo.Services
             else { m["BeginTime"] = req.BeginTime ?? ""; m["EndTime"] = req.EndTime ?? ""; }
 
             var body = JsonSerializer.Serialize(m);
-            int seq  = NextSeq();
+            int seq  = NextAwaitedSeq();
 
             int rc = byFile
                 ? XCloudSdk.XCloudSDK_Device_MediaRecordPlay(_hUser, devId, body, hWnd, seq)
                 : XCloudSdk.XCloudSDK_Device_MediaRecordPlayByTime(_hUser, devId, body, hWnd, seq);
 
-            if (rc < 0) throw new Exception($"MediaRecordPlay failed: rc={rc}");
+            if (rc < 0) { _pending.TryRemove(seq, out _); throw new Exception($"MediaRecordPlay failed: rc={rc}"); }
 
             long ret = rc > 0 ? rc : 0;
 
@@ -884,6 +896,7 @@ namespace RenraTo.Services
                     var fsStream = new FileStream(req.OutputPath, FileMode.Create, FileAccess.Write, FileShare.Read, 1 << 12, FileOptions.SequentialScan | FileOptions.Asynchronous);
                     _openStreams[handle] = fsStream;
                     _dlBytes[handle] = 0;               // reset size counter
+                    _dlMode[handle] = DlMode.Stream;    // the callback writes data from here on
                     break;
                 }
 
@@ -1002,10 +1015,18 @@ namespace RenraTo.Services
 
         private int NextSeq() => Interlocked.Increment(ref _seq);
 
+        // A seq whose reply WaitFor takes. The waiter is in place before the request goes out, so
+        // a reply that comes before the native call returns is kept.
+        private int NextAwaitedSeq()
+        {
+            int seq = NextSeq();
+            _pending[seq] = new TaskCompletionSource<object?>(TaskCreationOptions.RunContinuationsAsynchronously);
+            return seq;
+        }
+
         private object? WaitFor(int seq, TimeSpan timeout)
         {
-            var tcs = new TaskCompletionSource<object?>(TaskCreationOptions.RunContinuationsAsynchronously);
-            _pending[seq] = tcs;
+            var tcs = _pending.GetOrAdd(seq, _ => new TaskCompletionSource<object?>(TaskCreationOptions.RunContinuationsAsynchronously));
             if (!tcs.Task.Wait(timeout))
             {
                 _pending.TryRemove(seq, out _);
@@ -1071,11 +1092,11 @@ namespace RenraTo.Services
             var fileName = "";
 
             // Tie returned bytes to a path even if SDK replies by seq
-            int seq = NextSeq();
+            int seq = NextAwaitedSeq();
             _snapDesiredPath[seq] = path;
 
             int rc = XCloudSdk.XCloudSDK_Device_DevSnap(_hUser, devId, req.Channel, fileName, seq);
-            if (rc < 0) throw new Exception($"DevSnap failed: rc={rc} ({XCloudSdk.StrError(rc)})");
+            if (rc < 0) { _pending.TryRemove(seq, out _); throw new Exception($"DevSnap failed: rc={rc} ({XCloudSdk.StrError(rc)})"); }
 
             using (ct.Register(() => { if (_pending.TryRemove(seq, out var t)) t.TrySetCanceled(ct); }))
             {
@@ -1099,7 +1120,8 @@ namespace RenraTo.Services
                 // Login ack
                 if (nMsgId == 12001) // XCLOUD_MSG_BASE_DevLogin_ack
                 {
-                    if (_pending.TryGetValue(nSeq, out var tcs0)) tcs0.TrySetResult(null);
+                    // nParam1 is the login's result; below 0 the device refused it.
+                    if (_pending.TryGetValue(nSeq, out var tcs0)) tcs0.TrySetResult(nParam1);
                     return 0;
                 }
 
@@ -1317,10 +1339,10 @@ namespace RenraTo.Services
 
             var envelope = new { OPFileQuery = inner, Value = "0x1" };
             var json = JsonSerializer.Serialize(envelope);
-            int seq = NextSeq();
+            int seq = NextAwaitedSeq();
 
             int rc = XCloudSdk.XCloudSDK_Device_FindRecordFile(_hUser, devId, json, seq);
-            if (rc < 0) throw new Exception($"FindRecordFile failed: rc={rc}");
+            if (rc < 0) { _pending.TryRemove(seq, out _); throw new Exception($"FindRecordFile failed: rc={rc}"); }
 
             var payload = (string?)WaitFor(seq, TimeSpan.FromSeconds(12)) ?? "{}";
 
@@ -1345,10 +1367,10 @@ namespace RenraTo.Services
 
             var envelope = new { OPFileQuery = inner, Value = "0x1" };
             var json = JsonSerializer.Serialize(envelope);
-            int seq = NextSeq();
+            int seq = NextAwaitedSeq();
 
             int rc = XCloudSdk.XCloudSDK_Device_FindRecordFile(_hUser, devId, json, seq);
-            if (rc < 0) throw new Exception($"FindRecordFile failed: rc={rc}");
+            if (rc < 0) { _pending.TryRemove(seq, out _); throw new Exception($"FindRecordFile failed: rc={rc}"); }
 
             var cb = (string?)WaitFor(seq, TimeSpan.FromSeconds(12)) ?? "";
             // trim if super large

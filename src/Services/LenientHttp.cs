@@ -38,7 +38,7 @@ namespace RenraTo.Services
 
         public LenientHttp(ILoggingService? logg = null)
         {
-            _log = logg;
+            _log = logg ?? _log;
         }
         // ---------------------------
         // POST (JSON) — returns string
@@ -76,8 +76,13 @@ namespace RenraTo.Services
                     }
                 }
 
+                // A well-formed error answer is no case for the raw fallback, which would post again
+                // and take the error body as the answer.
                 if (!resp.IsSuccessStatusCode)
-                    throw new HttpRequestException($"HTTP {(int)resp.StatusCode}");
+                {
+                    _log?.LogError($"LenientHttp: POST answered HTTP {status}");
+                    return null;
+                }
 
                 var bytes0 = await resp.Content.ReadAsByteArrayAsync(ct);
                 var ctHeader = resp.Content.Headers.ContentType?.CharSet;
@@ -150,8 +155,12 @@ namespace RenraTo.Services
                     }
                 }
 
+                // As for POST: an error answer is not taken again through the raw fallback.
                 if (!resp.IsSuccessStatusCode)
-                    throw new HttpRequestException($"HTTP {(int)resp.StatusCode}");
+                {
+                    _log?.LogError($"LenientHttp: GET answered HTTP {status}");
+                    return null;
+                }
 
                 var bytes0 = await resp.Content.ReadAsByteArrayAsync(ct);
                 var ctHeader = resp.Content.Headers.ContentType?.CharSet;
@@ -228,7 +237,8 @@ namespace RenraTo.Services
                 stream = ssl;
             }
 
-            var hostForHeader = uri.Host.Contains(':') ? $"[{uri.Host}]" : uri.Host;
+            // Authority: Uri.Host already brackets an IPv6 literal, and a non-default port belongs here.
+            var hostForHeader = uri.Authority;
             var pathAndQuery = GetPathAndQuery(uri);
 
             var sb = new StringBuilder();

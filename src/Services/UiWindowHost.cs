@@ -34,6 +34,9 @@ namespace RenraTo.Services
         [DllImport("user32.dll", EntryPoint = "DispatchMessage")]
         private static extern IntPtr DispatchMessage(ref MSG lpMsg);
 
+        [DllImport("user32.dll", EntryPoint = "PeekMessage")]
+        private static extern bool PeekMessage(out MSG lpMsg, IntPtr hWnd, uint wMsgFilterMin, uint wMsgFilterMax, uint wRemoveMsg);
+
         [DllImport("user32.dll", EntryPoint = "PostThreadMessage")]
         private static extern bool PostThreadMessage(uint idThread, uint Msg, IntPtr wParam, IntPtr lParam);
 
@@ -43,11 +46,14 @@ namespace RenraTo.Services
         /// <summary>Ensure the UI STA thread is started (idempotent).</summary>
         public static void EnsureStarted()
         {
-            if (_uiThread != null) return;
-            _uiThread = new Thread(UIThreadMain) { IsBackground = true };
-            _uiThread.SetApartmentState(ApartmentState.STA);
-            _uiThread.Start();
-            _ready.Wait();
+            lock (_ready)
+            {
+                if (_uiThread != null) return;
+                _uiThread = new Thread(UIThreadMain) { IsBackground = true };
+                _uiThread.SetApartmentState(ApartmentState.STA);
+                _uiThread.Start();
+                _ready.Wait();
+            }
         }
 
         /// <summary>
@@ -56,6 +62,8 @@ namespace RenraTo.Services
         public static T Invoke<T>(Func<T> fn)
         {
             EnsureStarted();
+            // On the UI thread itself the function runs at once: queued, it would wait for itself.
+            if (Thread.CurrentThread == _uiThread) return fn();
 
             var tcs = new TaskCompletionSource<T>();
             _queue.Add(() =>
@@ -88,6 +96,8 @@ namespace RenraTo.Services
         private static void UIThreadMain()
         {
             _uiThreadId = GetCurrentThreadId();
+            // PeekMessage makes the thread's message queue, so a WM_USER posted after _ready is kept.
+            PeekMessage(out _, IntPtr.Zero, 0x0400 /*WM_USER*/, 0x0400, 0 /*PM_NOREMOVE*/);
             _ready.Set();
 
             while (true)

@@ -5,11 +5,12 @@
  *
  * It plays one recorder, at the address XCLOUD_STUB_ADDRESS (default 127.0.0.1, any port), with one
  * account: user XCLOUD_STUB_USER (default "admin"), password XCLOUD_STUB_PASSWORD (default "1234").
- * A login with other credentials, or to another address, is refused at once (return < 0).
+ * A login to another address is refused at once (return < 0); one with other credentials is taken
+ * as a request and refused by its 12001 reply (nParam1 < 0), as a recorder answers over the network.
  * The recorder has CHANNELS channels, each with one file per hour for every hour that has ended by
  * the local clock, recorded at RATE_KIB KiB/s. Searches, playback, downloads and local files are
- * answered from these rules. Replies come by callback from a worker thread, REPLY_MS after the call
- * has returned, carrying the caller's nSeq.
+ * answered from these rules. Replies come by callback from a worker thread before the call returns
+ * (a recorder on a fast network), carrying the caller's nSeq; downloads start REPLY_MS after it.
  */
 #include <pthread.h>
 #include <stdint.h>
@@ -22,7 +23,7 @@
 
 #define CHANNELS 16
 #define RATE_KIB 64         /* recording bitrate, KiB per second */
-#define REPLY_MS 20         /* delay before a reply */
+#define REPLY_MS 20         /* delay before a download's first chunk */
 #define CHUNK_MS 5          /* delay between download chunks (one recorded second each) */
 #define MAX_FILES 64        /* files per search answer */
 #define MAX_SESSIONS 16
@@ -66,24 +67,23 @@ static void deliver(int hUser, int hObject, int id, int p1, int64_t lParam, int 
 
 typedef struct { int hUser, id, p1, seq; int64_t lParam; char *text; } reply_t;
 
-static void *reply_later(void *arg)
+static void *reply_now(void *arg)
 {
     reply_t *r = arg;
-    msleep(REPLY_MS);
     deliver(r->hUser, 0, r->id, r->p1, r->lParam, r->seq, r->text);
     free(r->text);
     free(r);
     return NULL;
 }
 
-/* Sends a message from another thread after REPLY_MS; text goes in pObject. */
+/* Sends a message from another thread, delivered before the caller's call returns; text goes in pObject. */
 static void post(int hUser, int id, int p1, int64_t lParam, int seq, const char *text)
 {
     reply_t *r = calloc(1, sizeof *r);
     *r = (reply_t){ hUser, id, p1, seq, lParam, text ? strdup(text) : NULL };
     pthread_t t;
-    pthread_create(&t, NULL, reply_later, r);
-    pthread_detach(t);
+    pthread_create(&t, NULL, reply_now, r);
+    pthread_join(t, NULL);
 }
 
 /* ---------- JSON and time ---------- */
@@ -232,8 +232,7 @@ int XCloudSDK_Device_DevLogin(int hUser, const char *devId, int nSeq)
     if (!is_recorder(devId)) return ERR_CONNECT;
     logged_in = strcmp(set_user, env("XCLOUD_STUB_USER", "admin")) == 0 &&
                 strcmp(set_pwd, env("XCLOUD_STUB_PASSWORD", "1234")) == 0;
-    if (!logged_in) return ERR_PASSWORD;
-    post(hUser, MSG_LOGIN, 0, 0, nSeq, NULL);
+    post(hUser, MSG_LOGIN, logged_in ? 0 : ERR_PASSWORD, 0, nSeq, NULL);
     return 0;
 }
 

@@ -30,5 +30,12 @@ namespace RenraTo.Tests
             Assert.Equal("", salt);
             Assert.Contains("127.0.8.81", message);
         }
+
+        [Fact]
+        public async Task PostJsonAsync_GivesNothingForAnErrorAnswer()
+        {
+            // The stand-in answers 404 for any other page.
+            Assert.Null(await LenientHttp.PostJsonAsync($"http://{RecorderFixture.Ip}/cgi-bin/other.cgi", "{}", TimeSpan.FromSeconds(5)));
+        }
     }
 }

@@ -79,6 +79,11 @@ namespace RenraTo.Tests
             Assert.True(pb.PlaybackHandle > 0);
             Svc.PausePlayback(pb.PlaybackHandle, true);
             Svc.StopPlayback(pb.PlaybackHandle);
+
+            // By a found file's name: the stand-in plays that file's hour.
+            var byFile = Svc.StartPlaybackByFile(Recorder, 2, 0, "/idea0/2025-10-07/003/10.00.00-10.59.59[R][@0][0].h264", (IntPtr)1);
+            Assert.Equal(3_600_000, Svc.GetLocalFileDurationMS(byFile.PlaybackHandle));
+            Svc.StopPlayback(byFile.PlaybackHandle);
         }
 
         [Fact]
