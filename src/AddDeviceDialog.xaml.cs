@@ -176,7 +176,7 @@ namespace RenraTo
                             MessageBoxButton.OK,
                             MessageBoxImage.Information);
 
-                        DialogResult = true;
+                        if (IsVisible) DialogResult = true; // skipped if the dialog was closed while the recorder answered
                         Close();
                     }
                     return;
@@ -191,12 +191,17 @@ namespace RenraTo
                     MessageBoxButton.OK,
                     MessageBoxImage.Information);
 
-                DialogResult = true;
+                if (IsVisible) DialogResult = true; // skipped if the dialog was closed while the recorder answered
                 Close();
             }
             catch (Exception ex)
             {
                 _logger.LogError("Failed to save device:\n\n" + ex.Message);
+                MessageBox.Show(
+                    "Failed to save device:\n\n" + ex.Message,
+                    "Save Error",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
             }
             finally
             {

@@ -169,6 +169,8 @@ namespace RenraTo
 
                         // Count new rows added from this call
                         var segments = await Task.Run(() => _svc.SearchRecordings(device.Ip, perChannelArgs));
+                        // Closed by the user while the search ran: nothing more to query or show.
+                        if (!IsVisible) return;
                         // A null result from any channel closes the dialog and ends the whole
                         // search, including devices not yet visited. An empty list only adds no
                         // rows.
@@ -206,12 +208,13 @@ namespace RenraTo
                 
                 catch (Exception ex)
                 {
-                    // Closes the dialog and reports, but the loop still goes on to the next
-                    // device.
+                    // Closes the dialog, reports and ends the search, so no other device is
+                    // queried for the closed dialog.
                     Close();
                     MessageBox.Show("Failed to process device " + device.Ip +
                       ex?.ToString());
                     _logger?.LogError("Failed to process device " + device.Ip, ex);
+                    return;
                 }
             }
 

@@ -89,6 +89,8 @@ namespace RenraTo
                     DialogResult = true;
                     Close();
                 };
+                // Closing the dialog first, or a second Save's tick closing it, stops this timer.
+                Closed += (s, ev) => timer.Stop();
                 timer.Start();
             }
             catch (Exception ex)
