@@ -765,6 +765,7 @@ namespace RenraTo
             item.IsDownloading = true;
 
             CancellationTokenSource cts = null;
+            System.ComponentModel.PropertyChangedEventHandler mirror = null;
 
             try
             {
@@ -786,18 +787,24 @@ namespace RenraTo
                 _ctsByHandle[handle] = cts;
                 globalEntry.Cts = cts;
                 globalEntry.SdkHandle = handle;
-                // Mirrors the row's Progress and Status into the global entry on every change.
-                item.PropertyChanged += (s, e) =>
+                // Mirrors the row's Progress and Status into the global entry on every change,
+                // until finally removes it.
+                mirror = (s, e) =>
                 {
                     if (e.PropertyName == nameof(item.Progress))
                         globalEntry.Progress = item.Progress;
                     if (e.PropertyName == nameof(item.Status))
                         globalEntry.Status = item.Status;
                 };
+                item.PropertyChanged += mirror;
                 await PollProgressAsync(item, cts.Token).ConfigureAwait(false);
+                // Polling catches its own cancellation, so it is raised again here for the
+                // Canceled branch below.
+                cts.Token.ThrowIfCancellationRequested();
 
-                // Any return from polling below 100 without cancellation is shown as Completed.
-                if (item.Progress < 100 && !cts.IsCancellationRequested)
+                // Any return from polling below 100 without cancellation or failure is shown as
+                // Completed.
+                if (item.Progress < 100 && !cts.IsCancellationRequested && item.Status != "Failed")
                 {
                     await Application.Current.Dispatcher.InvokeAsync(() =>
                     {
@@ -826,6 +833,7 @@ namespace RenraTo
             finally
             {
                 item.IsDownloading = false;
+                item.PropertyChanged -= mirror;
                 if (item.DownloadHandle != 0 && _ctsByHandle.TryRemove(item.DownloadHandle, out var cts1))
                     cts1.Dispose();
                 // This is the same instance removed from the dictionary above;

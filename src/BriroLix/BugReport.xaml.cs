@@ -40,6 +40,7 @@ namespace BriroLix
             _emailService = emailService;
             InitializeComponent();
             _sheets = sheets;
+            _logger = (ILoggingService)RenraTo.App.HostApp?.Services.GetService(typeof(ILoggingService));
             // Pre-fills the form from registration row 1; when no row comes back, both fields stay
             // empty and must be typed.
             var data = DeviceDbService.GetRegistrationById(1L);
