@@ -169,6 +169,8 @@ namespace RenraTo
 
                         // Count new rows added from this call
                         var segments = await Task.Run(() => _svc.SearchRecordings(device.Ip, perChannelArgs));
+                        // Closed by the user while the search ran: nothing more to query or show.
+                        if (!IsVisible) return;
                         // A null result from any channel closes the dialog and ends the whole
                         // search, including devices not yet visited. An empty list only adds no
                         // rows.
@@ -206,12 +208,13 @@ namespace RenraTo
                 
                 catch (Exception ex)
                 {
-                    // Closes the dialog and reports, but the loop still goes on to the next
-                    // device.
+                    // Closes the dialog, reports and ends the search, so no other device is
+                    // queried for the closed dialog.
                     Close();
                     MessageBox.Show("Failed to process device " + device.Ip +
                       ex?.ToString());
                     _logger?.LogError("Failed to process device " + device.Ip, ex);
+                    return;
                 }
             }
 
@@ -762,6 +765,7 @@ namespace RenraTo
             item.IsDownloading = true;
 
             CancellationTokenSource cts = null;
+            System.ComponentModel.PropertyChangedEventHandler mirror = null;
 
             try
             {
@@ -783,18 +787,24 @@ namespace RenraTo
                 _ctsByHandle[handle] = cts;
                 globalEntry.Cts = cts;
                 globalEntry.SdkHandle = handle;
-                // Mirrors the row's Progress and Status into the global entry on every change.
-                item.PropertyChanged += (s, e) =>
+                // Mirrors the row's Progress and Status into the global entry on every change,
+                // until finally removes it.
+                mirror = (s, e) =>
                 {
                     if (e.PropertyName == nameof(item.Progress))
                         globalEntry.Progress = item.Progress;
                     if (e.PropertyName == nameof(item.Status))
                         globalEntry.Status = item.Status;
                 };
+                item.PropertyChanged += mirror;
                 await PollProgressAsync(item, cts.Token).ConfigureAwait(false);
+                // Polling catches its own cancellation, so it is raised again here for the
+                // Canceled branch below.
+                cts.Token.ThrowIfCancellationRequested();
 
-                // Any return from polling below 100 without cancellation is shown as Completed.
-                if (item.Progress < 100 && !cts.IsCancellationRequested)
+                // Any return from polling below 100 without cancellation or failure is shown as
+                // Completed.
+                if (item.Progress < 100 && !cts.IsCancellationRequested && item.Status != "Failed")
                 {
                     await Application.Current.Dispatcher.InvokeAsync(() =>
                     {
@@ -823,6 +833,7 @@ namespace RenraTo
             finally
             {
                 item.IsDownloading = false;
+                item.PropertyChanged -= mirror;
                 if (item.DownloadHandle != 0 && _ctsByHandle.TryRemove(item.DownloadHandle, out var cts1))
                     cts1.Dispose();
                 // This is the same instance removed from the dictionary above;
