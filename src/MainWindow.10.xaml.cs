@@ -44,12 +44,13 @@ namespace RenraTo
         /// </summary>
         private async Task StartDownloadAndTrackAsync(string devId, DownloadRequest req)
         {
+            CancellationToken ct = default;
             try
             {
                 // Cancels any earlier tracking loop before this one takes over the shared token
                 // source.
                 try { _dlCts?.Cancel(); } catch { } _dlCts = new CancellationTokenSource();
-                var ct = _dlCts.Token;
+                ct = _dlCts.Token;
 
                 // make bar visible
                 DownloadProgressBar.Visibility = Visibility.Visible;
@@ -138,6 +139,9 @@ namespace RenraTo
                     }
                 }
 
+                // A newer download cancelled this tracking and now owns the bar, so no message here.
+                if (ct.IsCancellationRequested) return;
+
                 // finished
                 Dispatcher.Invoke(() =>
                 {
@@ -147,7 +151,16 @@ namespace RenraTo
                     try { MessageBox.Show("Download complete.", "Download", MessageBoxButton.OK, MessageBoxImage.Information); } catch { }
                 });
             }
-            catch (Exception ex){ _logger.LogError($"[StartDownloadAndTrackAsync();] ERROR", ex);}
+            catch (Exception ex)
+            {
+                _logger.LogError($"[StartDownloadAndTrackAsync();] ERROR", ex);
+                Dispatcher.Invoke(() =>
+                {
+                    // The bar is left alone if a newer download has taken it over.
+                    if (!ct.IsCancellationRequested) DownloadProgressBar.Visibility = Visibility.Collapsed;
+                    MessageBox.Show("Download failed: " + ex.Message);
+                });
+            }
         }
     }
 }

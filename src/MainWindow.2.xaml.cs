@@ -423,13 +423,12 @@ namespace RenraTo
                 _uiWindowEnd[to] = endFrom;
                 _currentClock[to] = clkFrom;
 
-                // ── Audio swap: handles were playing at old slots; move them to new slots ──
+                // ── Audio swap: each slot's settings follow its track to the new handle ──
                 if (_audio.TryGetValue(from, out var audioFrom) &&
                     _audio.TryGetValue(to, out var audioTo))
                 {
-                    var tmp = audioFrom.Handle;
-                    audioFrom.Handle = audioTo.Handle;
-                    audioTo.Handle = tmp;
+                    audioFrom.Handle = (int)newPbToScreen.PlaybackHandle;
+                    audioTo.Handle = (int)newPbFromScreen.PlaybackHandle;
                     _audio[from] = audioTo;
                     _audio[to] = audioFrom;
                     ApplyVolumeToSlot(from);
@@ -489,7 +488,7 @@ namespace RenraTo
 
                 // If destination currently has something, do a local<->local swap
                 var dstSrc = _playbackType.GetValueOrDefault(to, PlaybackType.None);
-                if (dstSrc != PlaybackType.None)
+                if (dstSrc != PlaybackType.None && _lastPlayback.TryGetValue(to, out _))
                 {
                     SwapPlaybackWithLocal(from, to);
                     return;

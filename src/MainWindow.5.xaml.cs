@@ -234,7 +234,7 @@ namespace RenraTo
             // Only the first registration is read. With none, or with no path set, the folder
             // holding the executable is used.
             var reg = DeviceDbService.GetAllRegistrations().FirstOrDefault();
-            if (reg?.PlayBacksystemPath != null)
+            if (!string.IsNullOrWhiteSpace(reg?.PlayBacksystemPath))
             {
                 return reg.PlayBacksystemPath;
             }
@@ -376,7 +376,7 @@ namespace RenraTo
                 var vlc = _mediaPlayers[idx];
                 if (vlc != null)
                 {
-                    MuteBtn.Content = vlc.Mute ? "🔊" : "🔇";
+                    MuteBtn.Content = vlc.Mute ? "🔇" : "🔊";
                     return;
                 }
             }
@@ -419,7 +419,7 @@ namespace RenraTo
                     {
                         vlc.Mute = !vlc.Mute;
                         _videoStates[scr].IsMuted = vlc.Mute;
-                        MuteBtn.Content = vlc.Mute ? "🔊" : "🔇";
+                        MuteBtn.Content = vlc.Mute ? "🔇" : "🔊";
                         // The audio entry is kept in step with the VLC mute flag, so both paths
                         // report the same state.
                         if (_audio.TryGetValue(scr, out var ar))

@@ -154,12 +154,12 @@ namespace RenraTo
                     if (_isUserSeeking) return;
 
                     if (!_lastPlayback.TryGetValue(screen, out var resp)) return;
-                    // Each tick adds exactly the timer interval (500 ms) to the clock. With no
-                    // clock entry yet, nothing advances.
+                    // Each tick adds the timer interval (500 ms) times the screen's speed factor to
+                    // the clock. With no clock entry yet, nothing advances.
                     if (!_currentClock.TryGetValue(screen, out var cur)) return;
 
                     // Advance UI clock by real elapsed
-                    _currentClock[screen] = cur + _timer.Interval;
+                    _currentClock[screen] = cur + TimeSpan.FromMilliseconds(_timer.Interval.TotalMilliseconds * GetSpeedMultiplier(screen));
 
                     // Drive slider from window
                     if (DateTime.TryParse(resp.BeginTime, out var b) && DateTime.TryParse(resp.EndTime, out var e2) && e2 > b)
@@ -342,7 +342,7 @@ namespace RenraTo
 
         private void SyncPlayCheckBox_Click(object sender, RoutedEventArgs e)
         {
-            _isSyncPlayEnabled = SyncPlayCheckBox.IsChecked == false;
+            _isSyncPlayEnabled = SyncPlayCheckBox.IsChecked == true;
         }
 
         // === Find device from settings by IP and ensure SDK login for that device ===
@@ -471,7 +471,8 @@ namespace RenraTo
             // Reset all
             LanTab.Tag = null;
             StorageTab.Tag = null;
-            StorageTab.Tag = null;
+            RtspTab.Tag = null;
+            RemoteTab.Tag = null;
 
             // Set selected one
             activeButton.Tag = "Active";

@@ -215,11 +215,12 @@ namespace RenraTo
                 ".mp3", ".wav", ".aac", ".flac", ".ogg"
                 };
 
-            // Searches every subfolder. Extensions match without regard to case, and the list
-            // differs from the Open File filter by adding .aac, .flac and .ogg. Files are ordered
-            // by full path ignoring case, so files group by folder.
+            // Searches every subfolder it may read, skipping those it may not. Extensions match
+            // without regard to case, and the list differs from the Open File filter by adding
+            // .aac, .flac and .ogg. Files are ordered by full path ignoring case, so files group
+            // by folder.
             var files = Directory
-                .EnumerateFiles(folder, "*.*", SearchOption.AllDirectories)
+                .EnumerateFiles(folder, "*.*", new EnumerationOptions { IgnoreInaccessible = true, RecurseSubdirectories = true, AttributesToSkip = 0 })
                 .Where(f => exts.Contains(Path.GetExtension(f)))
                 .OrderBy(f => f, StringComparer.OrdinalIgnoreCase)
                 .ToList();

@@ -338,8 +338,8 @@ namespace RenraTo
             int step = _speedLevels[idx].step;
             return step switch
             {
-                -4 => 0.5,
-                -2 => 0.255,
+                -4 => 0.255,
+                -2 => 0.5,
                 -1 => 0.7,
                 0 => 1.0,
                 1 => 1.8,

@@ -77,9 +77,11 @@ namespace RenraTo.Controls
             Loaded += (_, __) => RedrawAll();
             SizeChanged += (_, __) => RedrawAll();
             MouseMove += OnMouseMove;
-            MouseLeave += (_, __) => HoverChip.Visibility = Visibility.Collapsed;
+            MouseLeave += (_, __) => { HoverChip.Visibility = Visibility.Collapsed; if (_hoverLine is not null) _hoverLine.Visibility = Visibility.Collapsed; };
             MouseLeftButtonDown += OnMouseLeftButtonDown;
             MouseLeftButtonUp += OnMouseLeftButtonUp;
+            // A drag also ends when the capture is lost before the button comes up.
+            LostMouseCapture += (_, __) => _dragging = false;
         }
 
         private double XFromTime(DateTime t)
