@@ -172,7 +172,7 @@ namespace RenraTo.Services
         /// </summary>
         private bool WaitAck(int seq, TimeSpan timeout)
         {
-            var tcs = _pendingHandleBySeq.GetOrAdd(seq, _ => new TaskCompletionSource<long>(TaskCreationOptions.RunContinuationsAsynchronously));
+            var tcs = _pendingHandleBySeq[seq];
             bool ok = tcs.Task.Wait(timeout);
             _pendingHandleBySeq.TryRemove(seq, out _);
             return ok;
@@ -232,7 +232,7 @@ namespace RenraTo.Services
             _stopped.TryRemove(handle, out _);
             _fps[handle] = fps <= 0 ? 25 : fps;
             _codec.TryAdd(handle, RawCodec.Unknown);
-            _prebuf.TryAdd(handle, new IO.MemoryStream(capacity: 128 * 1024));
+            _prebuf.GetOrAdd(handle, _ => new IO.MemoryStream(capacity: 128 * 1024));
             _started.TryAdd(handle, false);
             _bytesPushed[handle] = 0;
             _lastSample[handle] = (0, DateTime.UtcNow);
