@@ -20,19 +20,6 @@ namespace RenraTo.Services
     {
         private static ILoggingService? _log;
 
-        public interface ILoggingService
-        {
-            void LogInfo(string message);
-            void LogWarning(string message);
-            void LogError(string message, Exception? ex = null);
-            void LogDebug(string message);
-
-            Task LogInfoAsync(string message);
-            Task LogWarningAsync(string message);
-            Task LogErrorAsync(string message, Exception? ex = null);
-            Task LogDebugAsync(string message);
-        }
-
         // Call once during app startup
         public static void Init(ILoggingService log) => _log = log;
 
