@@ -327,7 +327,7 @@ namespace RenraTo.Services
             try
             {
                 // ACK de login
-                if (nMsgId == 12001)
+                if (nMsgId == XCloudSdk.ESXSDK_DEV_LOGIN)
                 {
                     // nParam1 is the login's result; Login refuses one below 0
                     if (_pendingHandleBySeq.TryGetValue(nSeq, out var ack))
@@ -336,7 +336,7 @@ namespace RenraTo.Services
                 }
 
                 // handle de la descarga por tiempo
-                if (nMsgId == 12005 || nMsgId == 12006)
+                if (nMsgId == XCloudSdk.ESXSDK_MEDIA_DOWN_RECORD_FILE || nMsgId == XCloudSdk.ESXSDK_MEDIA_DOWN_IMAGES_FILE)
                 {
                     // The first non-zero of lParam, nParam3, nParam2 is the handle; a zero or
                     // negative value leaves the waiter to time out.
@@ -347,7 +347,7 @@ namespace RenraTo.Services
                 }
 
                 // datos ES (Annex-B)
-                if (nMsgId == 1426 && pObject != IntPtr.Zero && nParam1 > 0)
+                if (nMsgId == XCloudSdk.EXCMD_DOWNLOAD_DATA && pObject != IntPtr.Zero && nParam1 > 0)
                 {
                     long handle = hObject != 0 ? hObject : lParam != 0 ? lParam : nParam3 != 0 ? nParam3 : nParam2 != 0 ? nParam2 : 0;
                     if (handle == 0 || _stopped.ContainsKey(handle)) return 0;
@@ -461,7 +461,7 @@ namespace RenraTo.Services
                 }
 
                 // fin de la reproducción
-                if (nMsgId == 13002 && nParam1 == 9)
+                if (nMsgId == XCloudSdk.ESXSDK_MEDIA_ON_PLAY_STATE && nParam1 == XCloudSdk.EState_Media_DataEnd)
                 {
                     StopPreview(hObject);
                     return 0;

@@ -1118,7 +1118,7 @@ namespace RenraTo.Services
             try
             {
                 // Login ack
-                if (nMsgId == 12001) // XCLOUD_MSG_BASE_DevLogin_ack
+                if (nMsgId == XCloudSdk.ESXSDK_DEV_LOGIN) // XCLOUD_MSG_BASE_DevLogin_ack
                 {
                     // nParam1 is the login's result; below 0 the device refused it.
                     if (_pending.TryGetValue(nSeq, out var tcs0)) tcs0.TrySetResult(nParam1);
@@ -1126,7 +1126,7 @@ namespace RenraTo.Services
                 }
 
                 // FindRecordFile / file-list JSON (accept either code the SDK uses)
-                if (nMsgId == 12111 || nMsgId == 12105)
+                if (nMsgId == XCloudSdk.ESXSDK_DEV_FIND_FILE_BYTIME || nMsgId == XCloudSdk.ESXSDK_DEV_FIND_FILE)
                 {
                     // The JSON can come via pObject (ANSI) or szString or pMsg (UTF-8). Pick the best candidate.
                     string? json = null;
@@ -1142,7 +1142,7 @@ namespace RenraTo.Services
                     return 0;
                 }
                 
-                if (nMsgId == 12004) // MediaRecordPlay ack
+                if (nMsgId == XCloudSdk.ESXSDK_MEDIA_START_RECORD_PLAY) // MediaRecordPlay ack
                 {
                     // 12004
                     long playHandle = 0;
@@ -1158,7 +1158,7 @@ namespace RenraTo.Services
                     return 0;
                 }
 
-                if (nMsgId == 12005 || nMsgId == 12006)
+                if (nMsgId == XCloudSdk.ESXSDK_MEDIA_DOWN_RECORD_FILE || nMsgId == XCloudSdk.ESXSDK_MEDIA_DOWN_IMAGES_FILE)
                 {
                     long h = lParam != 0 ? lParam : (nParam3 != 0 ? nParam3 : (nParam2 != 0 ? nParam2 : 0));
 
@@ -1188,7 +1188,7 @@ namespace RenraTo.Services
                     return 0;
                 }
 
-                if (nMsgId == 1426) // Device push: media data for a streaming download
+                if (nMsgId == XCloudSdk.EXCMD_DOWNLOAD_DATA) // Device push: media data for a streaming download
                 {
                     int srcHandle = hObject; // device handle for this stream
                     if (_dlMode.TryGetValue(srcHandle, out var mode) && mode == DlMode.Stream &&
@@ -1208,7 +1208,7 @@ namespace RenraTo.Services
                 }
 
                 // Device push: download finished
-                if (nMsgId == 13002 && nParam1 == 9)
+                if (nMsgId == XCloudSdk.ESXSDK_MEDIA_ON_PLAY_STATE && nParam1 == XCloudSdk.EState_Media_DataEnd)
                 {
                     int srcHandle = hObject;
                     _dlProgress[srcHandle] = 100;
@@ -1220,7 +1220,7 @@ namespace RenraTo.Services
                 }
 
                 // Device pushes screenshot result on 12106
-                if (nMsgId == 12106)
+                if (nMsgId == XCloudSdk.ESXSDK_DEV_SNAP)
                 {
                     // Params: Param1 = error code (0 = success), Param2 = jpeg length
                     var mediaCode = nParam1;
