@@ -489,25 +489,24 @@ namespace RenraTo.Services
                         };
 
                         // File length (hex "0x1F4" or numeric)
-                        var seg2 = seg; // avoid closure capture warnings
                         bool parsedLen = false;
                         if (it.TryGetProperty("FileLength", out var lenEl))
                         {
-                            ParseLen(lenEl, seg2);
+                            ParseLen(lenEl, seg);
                             parsedLen = true;
                         }
                         if (!parsedLen)
                         {
                             foreach (var alt in new[] { "Length", "Size", "FileLen" })
                             {
-                                if (it.TryGetProperty(alt, out var el)) { ParseLen(el, seg2); break; }
+                                if (it.TryGetProperty(alt, out var el)) { ParseLen(el, seg); break; }
                             }
                         }
 
-                        if (seg2.FileLengthBytes.HasValue)
+                        if (seg.FileLengthBytes.HasValue)
                         {
-                            seg2.FileLengthMB    = Math.Round(seg2.FileLengthBytes.Value / (1024.0 * 1024.0), 2);
-                            seg2.FileLengthHuman = FormatBytes(seg2.FileLengthBytes.Value);
+                            seg.FileLengthMB    = Math.Round(seg.FileLengthBytes.Value / (1024.0 * 1024.0), 2);
+                            seg.FileLengthHuman = FormatBytes(seg.FileLengthBytes.Value);
                         }
 
                         // DISK / SERIAL (explicit first, then path inference)

@@ -259,8 +259,7 @@ namespace RenraTo.Services
             await stream.FlushAsync(cts.Token);
 
             // Read response (we requested Accept-Encoding: identity & Connection: close)
-            var resultText = await ReadRawResponse(stream, uri, timeout, cts.Token);
-            return resultText;
+            return await ReadRawResponse(stream, uri, timeout, cts.Token);
         }
 
         private static async Task<string> ReadRawResponse(Stream stream, Uri uri, TimeSpan timeout, CancellationToken ct)
