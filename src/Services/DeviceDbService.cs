@@ -942,7 +942,7 @@ WHERE Serial = @key OR Ip = @key;
         /// <summary>
         /// Always targets the account with Id 1. The first argument is stored in SysShowallchannel.
         /// </summary>
-        public static void UpdateChannelShow(string autoLogin, string syspath,string videoFormat=".avi")
+        public static void UpdateChannelShow(string showAllChannels, string syspath,string videoFormat=".avi")
         {
             using var conn = new SqliteConnection(ConnectionString);
             conn.Open();
@@ -953,7 +953,7 @@ WHERE Serial = @key OR Ip = @key;
                 SET SysShowallchannel = @SysShowallchannel ,PlayBacksystemPath = @PlayBacksystemPath ,VideoFileFormat = @VideoFileFormat
         WHERE Id = @Id;";
             cmd.Parameters.AddWithValue("@Id", 1);
-            cmd.Parameters.AddWithValue("@SysShowallchannel", autoLogin);
+            cmd.Parameters.AddWithValue("@SysShowallchannel", showAllChannels);
             cmd.Parameters.AddWithValue("@PlayBacksystemPath", syspath);
             cmd.Parameters.AddWithValue("@VideoFileFormat", videoFormat);
 

@@ -241,13 +241,13 @@ namespace RenraTo.Services
                     .ToArray();
 
                 string[] typeFlavors = new[] { "0x00000000", "0x00000001" };
-                int[] padMs = new[] { 0, -330, 330 };
+                int[] padMinutes = new[] { 0, -330, 330 };
 
                 foreach (var baseCh in bases)
                 {
                     foreach (var tf in typeFlavors)
                     {
-                        foreach (var pad in padMs)
+                        foreach (var pad in padMinutes)
                         {
                             var env = new
                             {
@@ -276,7 +276,7 @@ namespace RenraTo.Services
                 {
                     foreach (var tf in typeFlavors)
                     {
-                        foreach (var pad in padMs)
+                        foreach (var pad in padMinutes)
                         {
                             var env = new
                             {
