@@ -198,7 +198,7 @@ namespace RenraTo.Services
                     beginTime = bt.AddSeconds(-preRollSeconds).ToString("yyyy-MM-dd HH:mm:ss");
             }
 
-            // Plan B (raw ES): en vez de MP4/HybridStream usamos MediaRecordDownloadByTime (Utf8) para recibir stream ES por callback.
+            // Raw ES: en vez de MP4/HybridStream usamos MediaRecordDownloadByTime (Utf8) para recibir stream ES por callback.
             var reqUtf8 = JsonSerializer.Serialize(new { channel = req.Channel, streamType = req.StreamType, beginTime, endTime = req.EndTime, fileName = "" });
             // When the call returns no positive handle, this seq ties the 12005/12006 reply to the
             // request; eight seconds without one throws before any per-handle state exists. The
