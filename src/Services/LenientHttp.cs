@@ -20,19 +20,6 @@ namespace RenraTo.Services
     {
         private static ILoggingService? _log;
 
-        public interface ILoggingService
-        {
-            void LogInfo(string message);
-            void LogWarning(string message);
-            void LogError(string message, Exception? ex = null);
-            void LogDebug(string message);
-
-            Task LogInfoAsync(string message);
-            Task LogWarningAsync(string message);
-            Task LogErrorAsync(string message, Exception? ex = null);
-            Task LogDebugAsync(string message);
-        }
-
         // Call once during app startup
         public static void Init(ILoggingService log) => _log = log;
 
@@ -272,8 +259,7 @@ namespace RenraTo.Services
             await stream.FlushAsync(cts.Token);
 
             // Read response (we requested Accept-Encoding: identity & Connection: close)
-            var resultText = await ReadRawResponse(stream, uri, timeout, cts.Token);
-            return resultText;
+            return await ReadRawResponse(stream, uri, timeout, cts.Token);
         }
 
         private static async Task<string> ReadRawResponse(Stream stream, Uri uri, TimeSpan timeout, CancellationToken ct)
