@@ -124,12 +124,12 @@ namespace RenraTo
                     IpErrorText.Visibility = Visibility.Visible;
                     return;
                 }
-                var (token, challenge) = await _upgrade.ConnectAndGetSaltAsync(ip,
+                var (salt, error) = await _upgrade.ConnectAndGetSaltAsync(ip,
                                                                               username,
                                                                               password);
-                if (string.IsNullOrEmpty(token))
+                if (string.IsNullOrEmpty(salt))
                 {
-                    IpErrorText.Text = challenge;
+                    IpErrorText.Text = error;
                     IpErrorText.Visibility = Visibility.Visible;
                     return;
                 }

@@ -148,8 +148,8 @@ namespace RenraTo
                     // Logs in and fetches the salt first. A missing salt is only logged, and the
                     // search still runs.
                     _svc.Login(device.Ip, device.Username, device.Password);
-                    var (hash, msg) = await _upgrade.ConnectAndGetSaltAsync(device.Ip, device.Username, device.Password);
-                    if (string.IsNullOrEmpty(hash))
+                    var (salt, msg) = await _upgrade.ConnectAndGetSaltAsync(device.Ip, device.Username, device.Password);
+                    if (string.IsNullOrEmpty(salt))
                     {
                         _logger?.LogError("Salt missing for " + device.Ip + ": " + msg, null);
                     }
@@ -335,8 +335,8 @@ namespace RenraTo
                     try
                     {
                         _svc.Login(device.Ip, device.Username, device.Password);
-                        var (hash, msg) = await _upgrade.ConnectAndGetSaltAsync(device.Ip, device.Username, device.Password);
-                        if (string.IsNullOrEmpty(hash))
+                        var (salt, msg) = await _upgrade.ConnectAndGetSaltAsync(device.Ip, device.Username, device.Password);
+                        if (string.IsNullOrEmpty(salt))
                         {
                             MessageBox.Show(msg ?? "");
                             continue;
