@@ -93,8 +93,8 @@ namespace RenraTo
 
                 if (args != null)
                 {
-                    // Heavy work off the UI thread; insert on UI via dispatcher inside AddSampleDataAsync
-                    await AddSampleDataAsync(args);
+                    // Heavy work off the UI thread; insert on UI via dispatcher inside LoadRecordingsAsync
+                    await LoadRecordingsAsync(args);
                 }
                 else
                 {
@@ -121,7 +121,7 @@ namespace RenraTo
         /// searches each chosen channel on each. With no saved data, no requested IDs or no match,
         /// it returns and leaves the grid empty.
         /// </summary>
-        private async Task AddSampleDataAsync(SearchRecordingsRequest args)
+        private async Task LoadRecordingsAsync(SearchRecordingsRequest args)
         {
             var json = Settings.Default.DeviceData;
             if (string.IsNullOrWhiteSpace(json)) return;
@@ -308,7 +308,7 @@ namespace RenraTo
             }
         }
 
-        private async void AddSampleData(SearchRecordingsRequest args)
+        private async void LoadRecordings(SearchRecordingsRequest args)
         {
             try
             {
