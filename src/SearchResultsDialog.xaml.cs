@@ -554,7 +554,7 @@ namespace RenraTo
                 var deviceId = parts[0];
 
                 // 2. Determine which channel it belongs to (1-based)
-                int channel = (int)item.Channel;
+                int channel = item.Channel;
 
                 // 3. Set properties for playback window
                 SelectedDeviceId = deviceId;
