@@ -732,12 +732,9 @@ namespace RenraTo
       
             string h264Path = System.IO.Path.Combine(targetDir, safeFileName + ext);
 
-            // If you'll convert later, we still download to H264 path first:
-            string aviPath = System.IO.Path.Combine(targetDir, safeFileName + ext);
-
             item.FileName = safeFileName + ext;
-            // OutputPath is the same path as h264Path, the file the SDK is told to write.
-            item.OutputPath = aviPath;
+            // OutputPath is h264Path, the file the SDK is told to write.
+            item.OutputPath = h264Path;
 
             // The UI channel is 1-based and the SDK channel 0-based, so 3 becomes 2. A channel of
             // 0 or less maps to 0.
