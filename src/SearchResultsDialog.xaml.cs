@@ -831,8 +831,8 @@ namespace RenraTo
             {
                 item.IsDownloading = false;
                 item.PropertyChanged -= mirror;
-                if (item.DownloadHandle != 0 && _ctsByHandle.TryRemove(item.DownloadHandle, out var cts1))
-                    cts1.Dispose();
+                if (item.DownloadHandle != 0 && _ctsByHandle.TryRemove(item.DownloadHandle, out var registeredCts))
+                    registeredCts.Dispose();
                 // This is the same instance removed from the dictionary above;
                 // CancellationTokenSource.Dispose may be called more than once.
                 cts?.Dispose();
