@@ -124,7 +124,7 @@ namespace BriroLix
                 $"Name: {TxtName?.Text}\r\n" +
                 $"Email: {TxtEmail?.Text}\r\n" + 
                 $"Description:\r\n{TxtDesc?.Text}"  ;
-            string imp = "\r\n\r\n" +
+            string closingText = "\r\n\r\n" +
             "Version : SMP V 1.0.0\r\n\r\n" +
             "Your bug report has been successfully submitted, and Our engineering team is reviewing the issue in detail and will provide an appropriate solution.\r\n\r\n" +
             " Any other kind of support needed from our end. please contact us at Contoso helpline +00 0000000000." +
@@ -132,7 +132,7 @@ namespace BriroLix
 
             "\r\nKind regards,\r\n" +
             "-Contoso R&D Team\r\n" ;
-            var body = baseBody + imp;
+            var body = baseBody + closingText;
 
             // Replies go to the reporter's address, while the mail itself goes to the fixed sales
             // and support addresses.
@@ -181,7 +181,7 @@ namespace BriroLix
                 }
                 // Build feedback record from form values
                     var lines = baseBody.Split(new[] { "\r\n" }, StringSplitOptions.None);
-                    string model = "";
+                    string reporterName = "";
                     
                     string description = "";
                     
@@ -194,7 +194,7 @@ namespace BriroLix
 
                         if (line.StartsWith("Name:", StringComparison.OrdinalIgnoreCase))
                         {
-                            model = line.Replace("Name:", "", StringComparison.OrdinalIgnoreCase).Trim();
+                            reporterName = line.Replace("Name:", "", StringComparison.OrdinalIgnoreCase).Trim();
                         }
                         else if (line.StartsWith("Description:", StringComparison.OrdinalIgnoreCase))
                         {
