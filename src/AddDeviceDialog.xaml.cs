@@ -25,7 +25,6 @@ namespace RenraTo
              _logger = logger;
             InitializeComponent();
             _upgrade = upgrade ?? throw new ArgumentNullException(nameof(upgrade));
-            _upgrade = upgrade;
         }
 
         public DeviceInfo AddedDevice { get; private set; }
