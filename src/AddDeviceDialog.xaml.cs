@@ -141,7 +141,7 @@ namespace RenraTo
                 var device = new DeviceInfo
                 {
                     Name = name,
-                    DeviceType = isCloudDevice ? "Cloud Id" : "Ip Address", // 👈 Save type
+                    DeviceType = isCloudDevice ? "Cloud Id" : "Ip Address",
                     Ip = ip,
                     Port = port,
                     DeviceId = deviceId,

@@ -42,7 +42,6 @@ namespace RenraTo
         public string SelectedDeviceId { get; private set; }
         public List<PlaybackRequest> SelectedPlaybackRequests { get; private set; } = new List<PlaybackRequest>();
         public List<string> SelectedDeviceIds { get; private set; } = new List<string>();
-        // Make non-nullable and validate args
         public SearchResultsDialog(JfSdkService svc, SearchRecordingsRequest args, ILoggingService logger, UpgradeService upgrade)
         {
             _svc = svc ?? throw new ArgumentNullException(nameof(svc));
