@@ -70,7 +70,7 @@ namespace RenraTo
 
                 DeviceDbService
                     .UpdateChannelShow(
-                        "1",                // deviceId = "1"
+                        "1",                // SysShowallchannel = "1"
                         folderToSave,       // playbackFilepath
                         selectedVideoFormat // videoFileFormat
                     );
