@@ -25,7 +25,6 @@ namespace RenraTo
              _logger = logger;
             InitializeComponent();
             _upgrade = upgrade ?? throw new ArgumentNullException(nameof(upgrade));
-            _upgrade = upgrade;
         }
 
         public DeviceInfo AddedDevice { get; private set; }
@@ -124,12 +123,12 @@ namespace RenraTo
                     IpErrorText.Visibility = Visibility.Visible;
                     return;
                 }
-                var (token, challenge) = await _upgrade.ConnectAndGetSaltAsync(ip,
+                var (salt, error) = await _upgrade.ConnectAndGetSaltAsync(ip,
                                                                               username,
                                                                               password);
-                if (string.IsNullOrEmpty(token))
+                if (string.IsNullOrEmpty(salt))
                 {
-                    IpErrorText.Text = challenge;
+                    IpErrorText.Text = error;
                     IpErrorText.Visibility = Visibility.Visible;
                     return;
                 }
@@ -142,7 +141,7 @@ namespace RenraTo
                 var device = new DeviceInfo
                 {
                     Name = name,
-                    DeviceType = isCloudDevice ? "Cloud Id" : "Ip Address", // 👈 Save type
+                    DeviceType = isCloudDevice ? "Cloud Id" : "Ip Address",
                     Ip = ip,
                     Port = port,
                     DeviceId = deviceId,

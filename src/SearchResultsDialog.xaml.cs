@@ -42,7 +42,6 @@ namespace RenraTo
         public string SelectedDeviceId { get; private set; }
         public List<PlaybackRequest> SelectedPlaybackRequests { get; private set; } = new List<PlaybackRequest>();
         public List<string> SelectedDeviceIds { get; private set; } = new List<string>();
-        // Make non-nullable and validate args
         public SearchResultsDialog(JfSdkService svc, SearchRecordingsRequest args, ILoggingService logger, UpgradeService upgrade)
         {
             _svc = svc ?? throw new ArgumentNullException(nameof(svc));
@@ -93,8 +92,8 @@ namespace RenraTo
 
                 if (args != null)
                 {
-                    // Heavy work off the UI thread; insert on UI via dispatcher inside AddSampleDataAsync
-                    await AddSampleDataAsync(args);
+                    // Heavy work off the UI thread; insert on UI via dispatcher inside LoadRecordingsAsync
+                    await LoadRecordingsAsync(args);
                 }
                 else
                 {
@@ -121,7 +120,7 @@ namespace RenraTo
         /// searches each chosen channel on each. With no saved data, no requested IDs or no match,
         /// it returns and leaves the grid empty.
         /// </summary>
-        private async Task AddSampleDataAsync(SearchRecordingsRequest args)
+        private async Task LoadRecordingsAsync(SearchRecordingsRequest args)
         {
             var json = Settings.Default.DeviceData;
             if (string.IsNullOrWhiteSpace(json)) return;
@@ -148,8 +147,8 @@ namespace RenraTo
                     // Logs in and fetches the salt first. A missing salt is only logged, and the
                     // search still runs.
                     _svc.Login(device.Ip, device.Username, device.Password);
-                    var (hash, msg) = await _upgrade.ConnectAndGetSaltAsync(device.Ip, device.Username, device.Password);
-                    if (string.IsNullOrEmpty(hash))
+                    var (salt, msg) = await _upgrade.ConnectAndGetSaltAsync(device.Ip, device.Username, device.Password);
+                    if (string.IsNullOrEmpty(salt))
                     {
                         _logger?.LogError("Salt missing for " + device.Ip + ": " + msg, null);
                     }
@@ -308,7 +307,7 @@ namespace RenraTo
             }
         }
 
-        private async void AddSampleData(SearchRecordingsRequest args)
+        private async void LoadRecordings(SearchRecordingsRequest args)
         {
             try
             {
@@ -335,8 +334,8 @@ namespace RenraTo
                     try
                     {
                         _svc.Login(device.Ip, device.Username, device.Password);
-                        var (hash, msg) = await _upgrade.ConnectAndGetSaltAsync(device.Ip, device.Username, device.Password);
-                        if (string.IsNullOrEmpty(hash))
+                        var (salt, msg) = await _upgrade.ConnectAndGetSaltAsync(device.Ip, device.Username, device.Password);
+                        if (string.IsNullOrEmpty(salt))
                         {
                             MessageBox.Show(msg ?? "");
                             continue;
@@ -554,7 +553,7 @@ namespace RenraTo
                 var deviceId = parts[0];
 
                 // 2. Determine which channel it belongs to (1-based)
-                int channel = (int)item.Channel;
+                int channel = item.Channel;
 
                 // 3. Set properties for playback window
                 SelectedDeviceId = deviceId;
@@ -732,12 +731,9 @@ namespace RenraTo
       
             string h264Path = System.IO.Path.Combine(targetDir, safeFileName + ext);
 
-            // If you'll convert later, we still download to H264 path first:
-            string aviPath = System.IO.Path.Combine(targetDir, safeFileName + ext);
-
             item.FileName = safeFileName + ext;
-            // OutputPath is the same path as h264Path, the file the SDK is told to write.
-            item.OutputPath = aviPath;
+            // OutputPath is h264Path, the file the SDK is told to write.
+            item.OutputPath = h264Path;
 
             // The UI channel is 1-based and the SDK channel 0-based, so 3 becomes 2. A channel of
             // 0 or less maps to 0.
@@ -834,8 +830,8 @@ namespace RenraTo
             {
                 item.IsDownloading = false;
                 item.PropertyChanged -= mirror;
-                if (item.DownloadHandle != 0 && _ctsByHandle.TryRemove(item.DownloadHandle, out var cts1))
-                    cts1.Dispose();
+                if (item.DownloadHandle != 0 && _ctsByHandle.TryRemove(item.DownloadHandle, out var registeredCts))
+                    registeredCts.Dispose();
                 // This is the same instance removed from the dictionary above;
                 // CancellationTokenSource.Dispose may be called more than once.
                 cts?.Dispose();
