@@ -37,7 +37,7 @@ namespace RenraTo.RegisterLogin
                 return;
             }
 
-            string hashed = passHelper.Sha256(pass);
+            string hashed = passHelper.AesEncrypt(pass);
 
             var (pwdOk, pwdMsg) = Services.DeviceDbService.ChangePasswordWithPolicy(1, hashed);
             if (!pwdOk)
@@ -121,7 +121,7 @@ namespace RenraTo.RegisterLogin
             private static readonly byte[] _key = Encoding.UTF8.GetBytes("PLACEHOLDER-KEY!");
             private static readonly byte[] _iv = Encoding.UTF8.GetBytes("PLACEHOLDER-IV!!");
 
-            public static string Sha256(string input)
+            public static string AesEncrypt(string input)
             {
                 using var aes = Aes.Create();
                 aes.Key = _key;

@@ -216,7 +216,7 @@ namespace RenraTo.RegisterLogin
                 string stored = user.Password ?? "";
                 string inputPassword = password ?? "";
 
-                string inputHash = ChangePassword.passHelper.Sha256(inputPassword);
+                string inputHash = ChangePassword.passHelper.AesEncrypt(inputPassword);
 
                 // Compare hashed input with the stored hash
                 bool ok = string.Equals(stored, inputHash, StringComparison.OrdinalIgnoreCase);

@@ -45,7 +45,7 @@ namespace RenraTo.RegisterLogin
             {
                 Username = username,
                 Email = email,
-                Password = ChangePassword.passHelper.Sha256(pass),
+                Password = ChangePassword.passHelper.AesEncrypt(pass),
                 Security = (cmbSecurity.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Layer1",
                 AutoLogin = chkAutoLogin.IsChecked == true,
                 Remarks = App.HostApp.Services.GetRequiredService<UniqIdService>().GetUniqueId()
