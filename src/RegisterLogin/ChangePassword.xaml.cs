@@ -37,9 +37,9 @@ namespace RenraTo.RegisterLogin
                 return;
             }
 
-            string hashed = passHelper.AesEncrypt(pass);
+            string encrypted = passHelper.AesEncrypt(pass);
 
-            var (pwdOk, pwdMsg) = Services.DeviceDbService.ChangePasswordWithPolicy(1, hashed);
+            var (pwdOk, pwdMsg) = Services.DeviceDbService.ChangePasswordWithPolicy(1, encrypted);
             if (!pwdOk)
             {
                 ErrorText.Text = pwdMsg;

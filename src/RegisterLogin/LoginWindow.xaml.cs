@@ -216,10 +216,10 @@ namespace RenraTo.RegisterLogin
                 string stored = user.Password ?? "";
                 string inputPassword = password ?? "";
 
-                string inputHash = ChangePassword.passHelper.AesEncrypt(inputPassword);
+                string encryptedInput = ChangePassword.passHelper.AesEncrypt(inputPassword);
 
-                // Compare hashed input with the stored hash
-                bool ok = string.Equals(stored, inputHash, StringComparison.OrdinalIgnoreCase);
+                // Compare the encrypted input with the stored password
+                bool ok = string.Equals(stored, encryptedInput, StringComparison.OrdinalIgnoreCase);
 
 
                 if (!ok)
