@@ -42,7 +42,7 @@ namespace RenraTo
             base.OnStartup(e);
             try
             {
-                RunDemoExe_FirstTimeOnly();
+                RunVcRedistInstaller_FirstTimeOnly();
 
                 var registrations = DeviceDbService.GetAllRegistrations();
 
@@ -80,7 +80,7 @@ namespace RenraTo
                 HostApp.Dispose();
             }
         }
-        void RunDemoExe_FirstTimeOnly()
+        void RunVcRedistInstaller_FirstTimeOnly()
         {
             // Use %AppData% for the marker to avoid permission issues
             string markerDir = Path.Combine(
@@ -95,10 +95,10 @@ namespace RenraTo
                 return;
 
             string exeDir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-            string demoPath = Path.Combine(exeDir, "vc_redist.x64.exe");
+            string installerPath = Path.Combine(exeDir, "vc_redist.x64.exe");
 
             // If the installer is missing → skip silently
-            if (!File.Exists(demoPath))
+            if (!File.Exists(installerPath))
             {
                 File.WriteAllText(markerFile, "demo.exe missing, marker created to avoid repeated attempts");
                 return;
@@ -107,7 +107,7 @@ namespace RenraTo
             // Run the installer only once
             var psi = new ProcessStartInfo
             {
-                FileName = demoPath,
+                FileName = installerPath,
                 WorkingDirectory = exeDir,
                 UseShellExecute = true
             };
