@@ -55,7 +55,7 @@ namespace RenraTo.RegisterLogin
             {
                 DeviceDbService.InsertRegistration(row);
             }
-            catch (SqliteException ex) when (ex.SqliteErrorCode == 19) // constraint: Email is UNIQUE
+            catch (SqliteException ex) when (ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT) // constraint: Email is UNIQUE
             {
                 ShowError("An account with this email already exists.");
                 return;
