@@ -37,9 +37,9 @@ namespace RenraTo.RegisterLogin
                 return;
             }
 
-            string hashed = passHelper.Sha256(pass);
+            string encrypted = passHelper.AesEncrypt(pass);
 
-            var (pwdOk, pwdMsg) = Services.DeviceDbService.ChangePasswordWithPolicy(1, hashed);
+            var (pwdOk, pwdMsg) = Services.DeviceDbService.ChangePasswordWithPolicy(1, encrypted);
             if (!pwdOk)
             {
                 ErrorText.Text = pwdMsg;
@@ -121,7 +121,7 @@ namespace RenraTo.RegisterLogin
             private static readonly byte[] _key = Encoding.UTF8.GetBytes("PLACEHOLDER-KEY!");
             private static readonly byte[] _iv = Encoding.UTF8.GetBytes("PLACEHOLDER-IV!!");
 
-            public static string Sha256(string input)
+            public static string AesEncrypt(string input)
             {
                 using var aes = Aes.Create();
                 aes.Key = _key;

@@ -45,7 +45,7 @@ namespace RenraTo.RegisterLogin
             {
                 Username = username,
                 Email = email,
-                Password = ChangePassword.passHelper.Sha256(pass),
+                Password = ChangePassword.passHelper.AesEncrypt(pass),
                 Security = (cmbSecurity.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Layer1",
                 AutoLogin = chkAutoLogin.IsChecked == true,
                 Remarks = App.HostApp.Services.GetRequiredService<UniqIdService>().GetUniqueId()
@@ -55,7 +55,7 @@ namespace RenraTo.RegisterLogin
             {
                 DeviceDbService.InsertRegistration(row);
             }
-            catch (SqliteException ex) when (ex.SqliteErrorCode == 19) // constraint: Email is UNIQUE
+            catch (SqliteException ex) when (ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT) // constraint: Email is UNIQUE
             {
                 ShowError("An account with this email already exists.");
                 return;
