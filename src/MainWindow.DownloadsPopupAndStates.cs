@@ -26,7 +26,7 @@ public partial class MainWindow : Window
         public global::System.ComponentModel.PropertyChangedEventHandler ml;
         internal void RefreshFooter()
         {
-            ((global::System.Windows.Threading.DispatcherObject)global::System.Windows.Application.Current).Dispatcher.InvokeAsync(delegate ()
+            global::System.Windows.Application.Current.Dispatcher.InvokeAsync(delegate ()
             {
                 int num = DownloadManager.Downloads.Count;
                 int num2 = global::System.Linq.Enumerable.Count<DownloadEntry>(DownloadManager.Downloads, (DownloadEntry d) => d.IsActive);
@@ -34,7 +34,7 @@ public partial class MainWindow : Window
                 global::System.Linq.Enumerable.Count<DownloadEntry>(DownloadManager.Downloads, (DownloadEntry d) => d.IsFailed);
                 // The footer is hidden only when there are no downloads at all.
                 this.footerLeft.Text = string.Format("{0} total  •  {1} active  •  {2} done", num, num2, num3);
-                ((global::System.Windows.UIElement)this.footerBorder).Visibility = ((num > 0) ? global::System.Windows.Visibility.Visible : global::System.Windows.Visibility.Collapsed);
+                this.footerBorder.Visibility = ((num > 0) ? global::System.Windows.Visibility.Visible : global::System.Windows.Visibility.Collapsed);
             });
         }
         internal void OnDownloadsCollectionChanged(global::System.Object s, global::System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
@@ -188,48 +188,48 @@ public partial class MainWindow : Window
         }
         internal void UpdateActionButton()
         {
-            ((global::System.Windows.Threading.DispatcherObject)global::System.Windows.Application.Current).Dispatcher.InvokeAsync(delegate ()
+            global::System.Windows.Application.Current.Dispatcher.InvokeAsync(delegate ()
             {
                 // IsDone is checked before IsFailed, so an entry reporting both shows as
                 // completed. Finished or failed rows disable the button, so cancel cannot be sent
                 // again.
                 if (this.entry.IsDone)
                 {
-                    ((global::System.Windows.Controls.ContentControl)this.actionBtn).Content = new global::System.Windows.Controls.TextBlock
+                    this.actionBtn.Content = new global::System.Windows.Controls.TextBlock
                     {
                         Text = "✓",
                         Foreground = new global::System.Windows.Media.SolidColorBrush(global::System.Windows.Media.Color.FromRgb(34, 197, 94)),
                         FontSize = 13.0,
                         FontWeight = global::System.Windows.FontWeights.Bold
                     };
-                    ((global::System.Windows.FrameworkElement)this.actionBtn).ToolTip = "Completed";
-                    ((global::System.Windows.UIElement)this.actionBtn).IsEnabled = false;
-                    ((global::System.Windows.Controls.Control)this.actionBtn).Background = new global::System.Windows.Media.SolidColorBrush(global::System.Windows.Media.Color.FromRgb(15, 42, 26));
+                    this.actionBtn.ToolTip = "Completed";
+                    this.actionBtn.IsEnabled = false;
+                    this.actionBtn.Background = new global::System.Windows.Media.SolidColorBrush(global::System.Windows.Media.Color.FromRgb(15, 42, 26));
                     return;
                 }
                 if (this.entry.IsFailed)
                 {
-                    ((global::System.Windows.Controls.ContentControl)this.actionBtn).Content = new global::System.Windows.Controls.TextBlock
+                    this.actionBtn.Content = new global::System.Windows.Controls.TextBlock
                     {
                         Text = "✕",
                         Foreground = new global::System.Windows.Media.SolidColorBrush(global::System.Windows.Media.Color.FromRgb(231, 76, 60)),
                         FontSize = 13.0,
                         FontWeight = global::System.Windows.FontWeights.Bold
                     };
-                    ((global::System.Windows.FrameworkElement)this.actionBtn).ToolTip = this.entry.Status;
-                    ((global::System.Windows.UIElement)this.actionBtn).IsEnabled = false;
-                    ((global::System.Windows.Controls.Control)this.actionBtn).Background = new global::System.Windows.Media.SolidColorBrush(global::System.Windows.Media.Color.FromRgb(42, 15, 15));
+                    this.actionBtn.ToolTip = this.entry.Status;
+                    this.actionBtn.IsEnabled = false;
+                    this.actionBtn.Background = new global::System.Windows.Media.SolidColorBrush(global::System.Windows.Media.Color.FromRgb(42, 15, 15));
                     return;
                 }
-                ((global::System.Windows.Controls.ContentControl)this.actionBtn).Content = new global::System.Windows.Controls.TextBlock
+                this.actionBtn.Content = new global::System.Windows.Controls.TextBlock
                 {
                     Text = "✕",
                     Foreground = new global::System.Windows.Media.SolidColorBrush(global::System.Windows.Media.Color.FromRgb(148, 163, 184)),
                     FontSize = 11.0
                 };
-                ((global::System.Windows.FrameworkElement)this.actionBtn).ToolTip = "Cancel download";
-                ((global::System.Windows.UIElement)this.actionBtn).IsEnabled = true;
-                ((global::System.Windows.Controls.Control)this.actionBtn).Background = new global::System.Windows.Media.SolidColorBrush(global::System.Windows.Media.Color.FromRgb(43, 59, 86));
+                this.actionBtn.ToolTip = "Cancel download";
+                this.actionBtn.IsEnabled = true;
+                this.actionBtn.Background = new global::System.Windows.Media.SolidColorBrush(global::System.Windows.Media.Color.FromRgb(43, 59, 86));
             });
         }
         internal void OnActionClick(global::System.Object s, global::System.Windows.RoutedEventArgs e)
@@ -275,7 +275,7 @@ public partial class MainWindow : Window
         }
         internal void UpdateProgressFillColor()
         {
-            ((global::System.Windows.Threading.DispatcherObject)global::System.Windows.Application.Current).Dispatcher.InvokeAsync(delegate ()
+            global::System.Windows.Application.Current.Dispatcher.InvokeAsync(delegate ()
             {
                 if (this.entry.IsDone)
                 {
@@ -292,19 +292,19 @@ public partial class MainWindow : Window
         }
         internal void UpdateProgressFill()
         {
-            ((global::System.Windows.Threading.DispatcherObject)global::System.Windows.Application.Current).Dispatcher.InvokeAsync(delegate ()
+            global::System.Windows.Application.Current.Dispatcher.InvokeAsync(delegate ()
             {
                 // Progress is a percentage of the track width. For example, 40 on a 250-pixel
                 // track gives a 100-pixel fill. Negative results clamp to 0.
                 double num = (double)this.entry.Progress / 100.0;
-                double width = ((global::System.Windows.FrameworkElement)this.progressTrack).ActualWidth * num;
-                ((global::System.Windows.FrameworkElement)this.progressFillBorder).Width = global::System.Math.Max(0.0, width);
+                double width = this.progressTrack.ActualWidth * num;
+                this.progressFillBorder.Width = global::System.Math.Max(0.0, width);
                 // Before the track has been laid out its ActualWidth is 0, so the fill width is
                 // set to NaN (Auto) instead of a fixed 0.
-                bool flag = ((global::System.Windows.FrameworkElement)this.progressTrack).ActualWidth == 0.0;
+                bool flag = this.progressTrack.ActualWidth == 0.0;
                 if (flag)
                 {
-                    ((global::System.Windows.FrameworkElement)this.progressFillBorder).Width = double.NaN;
+                    this.progressFillBorder.Width = double.NaN;
                 }
                 // Recolour after every width change, so a finished or failed entry also gets its
                 // final colour.
@@ -313,19 +313,19 @@ public partial class MainWindow : Window
         }
         internal void UpdateProgressBarColor()
         {
-            ((global::System.Windows.Threading.DispatcherObject)global::System.Windows.Application.Current).Dispatcher.InvokeAsync(delegate ()
+            global::System.Windows.Application.Current.Dispatcher.InvokeAsync(delegate ()
             {
                 if (this.entry.IsDone)
                 {
-                    ((global::System.Windows.Controls.Control)this.progressBar).Foreground = new global::System.Windows.Media.SolidColorBrush(global::System.Windows.Media.Color.FromRgb(34, 197, 94));
+                    this.progressBar.Foreground = new global::System.Windows.Media.SolidColorBrush(global::System.Windows.Media.Color.FromRgb(34, 197, 94));
                     return;
                 }
                 if (this.entry.IsFailed)
                 {
-                    ((global::System.Windows.Controls.Control)this.progressBar).Foreground = new global::System.Windows.Media.SolidColorBrush(global::System.Windows.Media.Color.FromRgb(231, 76, 60));
+                    this.progressBar.Foreground = new global::System.Windows.Media.SolidColorBrush(global::System.Windows.Media.Color.FromRgb(231, 76, 60));
                     return;
                 }
-                ((global::System.Windows.Controls.Control)this.progressBar).Foreground = new global::System.Windows.Media.SolidColorBrush(global::System.Windows.Media.Color.FromRgb(44, 95, 224));
+                this.progressBar.Foreground = new global::System.Windows.Media.SolidColorBrush(global::System.Windows.Media.Color.FromRgb(44, 95, 224));
             });
         }
         internal void OnProgressEntryPropertyChanged(global::System.Object s, global::System.ComponentModel.PropertyChangedEventArgs e)
@@ -339,7 +339,7 @@ public partial class MainWindow : Window
         }
         internal void UpdateStatusColor()
         {
-            ((global::System.Windows.Threading.DispatcherObject)global::System.Windows.Application.Current).Dispatcher.InvokeAsync(delegate ()
+            global::System.Windows.Application.Current.Dispatcher.InvokeAsync(delegate ()
             {
                 if (this.entry.IsDone)
                 {
@@ -676,7 +676,7 @@ public partial class MainWindow : Window
                     }
                     // The list is written back even when no match was found.
                     Properties.Settings.Default.DeviceData = Newtonsoft.Json.JsonConvert.SerializeObject(list, Newtonsoft.Json.Formatting.Indented);
-                    ((ApplicationSettingsBase)Properties.Settings.Default).Save();
+                    Properties.Settings.Default.Save();
                 }
                 catch (Exception ex)
                 {
@@ -781,12 +781,12 @@ public partial class MainWindow : Window
             if (flag)
             {
                 this.channelsStack.Visibility = global::System.Windows.Visibility.Collapsed;
-                ((global::System.Windows.Controls.ContentControl)this.expandButton).Content = "▶";
+                this.expandButton.Content = "▶";
             }
             else
             {
                 this.channelsStack.Visibility = global::System.Windows.Visibility.Visible;
-                ((global::System.Windows.Controls.ContentControl)this.expandButton).Content = "▼";
+                this.expandButton.Content = "▼";
             }
         }
         /// <summary>
@@ -809,11 +809,11 @@ public partial class MainWindow : Window
         public MainWindow.DeviceSidebarState parentState;
         internal void OnItemMouseEnter(global::System.Object s, global::System.Windows.Input.MouseEventArgs e)
         {
-            ((global::System.Windows.Controls.Panel)this.channelItem).Background = new global::System.Windows.Media.SolidColorBrush((global::System.Windows.Media.Color)global::System.Windows.Media.ColorConverter.ConvertFromString("#374151"));
+            this.channelItem.Background = new global::System.Windows.Media.SolidColorBrush((global::System.Windows.Media.Color)global::System.Windows.Media.ColorConverter.ConvertFromString("#374151"));
         }
         internal void OnItemMouseLeave(global::System.Object s, global::System.Windows.Input.MouseEventArgs e)
         {
-            ((global::System.Windows.Controls.Panel)this.channelItem).Background = global::System.Windows.Media.Brushes.Transparent;
+            this.channelItem.Background = global::System.Windows.Media.Brushes.Transparent;
         }
         internal void OnItemMouseDown(global::System.Object s, global::System.Windows.Input.MouseButtonEventArgs e)
         {

@@ -35,7 +35,7 @@ namespace RenraTo
             {
                 // A null item or a failing reflection call lands in the catch, and the code goes
                 // on to the file-name step.
-                var prop = ((dynamic)s).GetType().GetProperty("EventType");
+                var prop = s.GetType().GetProperty("EventType");
                 if (prop != null)
                 {
                     string et = prop.GetValue(s) as string;
@@ -49,7 +49,7 @@ namespace RenraTo
             {
                 // A missing or non-string FileName becomes "", so the loop body never runs and 'R'
                 // is returned.
-                string fname = ((dynamic)s).GetType().GetProperty("FileName")?.GetValue(s) as string ?? "";
+                string fname = s.GetType().GetProperty("FileName")?.GetValue(s) as string ?? "";
                 // take the first bracketed single-character tag
                 for (int i = fname.IndexOf('['); i >= 0 && i + 2 < fname.Length; i = fname.IndexOf('[', i + 1))
                 {

@@ -606,7 +606,7 @@ namespace RenraTo
                     return;
 
                 // Find the mounted video host INSIDE this border
-                if (((System.Windows.Controls.Decorator)border).Child is not Grid container)
+                if (border.Child is not Grid container)
                     return;
 
                 // A tile whose grid holds no WindowsFormsHost is not made fullscreen.
@@ -660,7 +660,7 @@ namespace RenraTo
             }
 
             // Move the VideoView host back into the tile container
-            if (((System.Windows.Controls.Decorator)_originalBorderOfCurrentHost).Child is Grid container)
+            if (_originalBorderOfCurrentHost.Child is Grid container)
             {
                 // Remove from main-window slot without nulling other stuff incorrectly
                 if (FullscreenSlot.Content == _currentHost)
