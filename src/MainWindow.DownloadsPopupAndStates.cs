@@ -19,22 +19,21 @@ public partial class MainWindow : Window
     // ─────────────────────────────────────────────────────────────
     // Downloads footer — bottom bar summarising downloads
     // ─────────────────────────────────────────────────────────────
-    private sealed partial class av
+    private sealed partial class DownloadsFooterState
     {
         public global::System.Windows.Controls.TextBlock footerLeft;
         public global::System.Windows.Controls.Border footerBorder;
-        public global::System.ComponentModel.PropertyChangedEventHandler ml;
+        public global::System.ComponentModel.PropertyChangedEventHandler entryChangedHandler;
         internal void RefreshFooter()
         {
             global::System.Windows.Application.Current.Dispatcher.InvokeAsync(delegate ()
             {
-                int num = DownloadManager.Downloads.Count;
-                int num2 = global::System.Linq.Enumerable.Count<DownloadEntry>(DownloadManager.Downloads, (DownloadEntry d) => d.IsActive);
-                int num3 = global::System.Linq.Enumerable.Count<DownloadEntry>(DownloadManager.Downloads, (DownloadEntry d) => d.IsDone);
-                global::System.Linq.Enumerable.Count<DownloadEntry>(DownloadManager.Downloads, (DownloadEntry d) => d.IsFailed);
+                int total = DownloadManager.Downloads.Count;
+                int active = global::System.Linq.Enumerable.Count<DownloadEntry>(DownloadManager.Downloads, (DownloadEntry d) => d.IsActive);
+                int done = global::System.Linq.Enumerable.Count<DownloadEntry>(DownloadManager.Downloads, (DownloadEntry d) => d.IsDone);
                 // The footer is hidden only when there are no downloads at all.
-                this.footerLeft.Text = string.Format("{0} total  •  {1} active  •  {2} done", num, num2, num3);
-                this.footerBorder.Visibility = ((num > 0) ? global::System.Windows.Visibility.Visible : global::System.Windows.Visibility.Collapsed);
+                this.footerLeft.Text = string.Format("{0} total  •  {1} active  •  {2} done", total, active, done);
+                this.footerBorder.Visibility = ((total > 0) ? global::System.Windows.Visibility.Visible : global::System.Windows.Visibility.Collapsed);
             });
         }
         internal void OnDownloadsCollectionChanged(global::System.Object s, global::System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
@@ -54,10 +53,9 @@ public partial class MainWindow : Window
                 {
                     while (enumerator.MoveNext())
                     {
-                        System.Object obj = enumerator.Current;
-                        DownloadEntry downloadEntry = (DownloadEntry)obj;
+                        DownloadEntry downloadEntry = (DownloadEntry)enumerator.Current;
                         // One handler instance is created on first use and shared by every entry.
-                        downloadEntry.PropertyChanged += this.ml ?? (this.ml = new global::System.ComponentModel.PropertyChangedEventHandler(this.OnEntryPropertyChanged));
+                        downloadEntry.PropertyChanged += this.entryChangedHandler ?? (this.entryChangedHandler = new global::System.ComponentModel.PropertyChangedEventHandler(this.OnEntryPropertyChanged));
                     }
                     return;
                 }
@@ -97,7 +95,7 @@ public partial class MainWindow : Window
                     list.Children.Add(BuildDownloadRow(added));
         };
 
-        var footer = new av
+        var footer = new DownloadsFooterState
         {
             footerLeft = new TextBlock { Foreground = global::System.Windows.Media.Brushes.LightGray, VerticalAlignment = VerticalAlignment.Center },
             footerBorder = new Border { Padding = new Thickness(10, 6, 10, 6), BorderThickness = new Thickness(0, 1, 0, 0), BorderBrush = global::System.Windows.Media.Brushes.DimGray }
@@ -112,7 +110,7 @@ public partial class MainWindow : Window
         DownloadManager.Downloads.CollectionChanged += footer.OnDownloadsCollectionChanged;
         DownloadManager.Downloads.CollectionChanged += footer.OnDownloadsAdded;
         foreach (var entry in DownloadManager.Downloads)
-            entry.PropertyChanged += footer.ml ??= footer.OnEntryPropertyChanged;
+            entry.PropertyChanged += footer.entryChangedHandler ??= footer.OnEntryPropertyChanged;
         footer.RefreshFooter();
 
         var panel = new DockPanel { Width = 380 };
@@ -239,8 +237,7 @@ public partial class MainWindow : Window
             // Canceled.
             try
             {
-                DownloadEntry downloadEntry = this.entry;
-                global::System.Threading.CancellationTokenSource cancellationTokenSource = downloadEntry.Cts;
+                global::System.Threading.CancellationTokenSource cancellationTokenSource = this.entry.Cts;
                 if (cancellationTokenSource != null)
                 {
                     cancellationTokenSource.Cancel();
@@ -296,13 +293,12 @@ public partial class MainWindow : Window
             {
                 // Progress is a percentage of the track width. For example, 40 on a 250-pixel
                 // track gives a 100-pixel fill. Negative results clamp to 0.
-                double num = (double)this.entry.Progress / 100.0;
-                double width = this.progressTrack.ActualWidth * num;
+                double fraction = (double)this.entry.Progress / 100.0;
+                double width = this.progressTrack.ActualWidth * fraction;
                 this.progressFillBorder.Width = global::System.Math.Max(0.0, width);
                 // Before the track has been laid out its ActualWidth is 0, so the fill width is
                 // set to NaN (Auto) instead of a fixed 0.
-                bool flag = this.progressTrack.ActualWidth == 0.0;
-                if (flag)
+                if (this.progressTrack.ActualWidth == 0.0)
                 {
                     this.progressFillBorder.Width = double.NaN;
                 }
@@ -706,8 +702,8 @@ public partial class MainWindow : Window
         }
         internal void UpdateSelectionCount()
         {
-            int num = 0;
-            int num2 = 0;
+            int checkedCount = 0;
+            int channelCount = 0;
             // Each channel row is a Grid whose first CheckBox is that channel's box. Rows without
             // a CheckBox are left out of both counts.
             foreach (Grid grid in global::System.Linq.Enumerable.OfType<global::System.Windows.Controls.Grid>(this.channelsStack.Children))
@@ -715,24 +711,22 @@ public partial class MainWindow : Window
                 CheckBox checkBox = global::System.Linq.Enumerable.FirstOrDefault<CheckBox>(global::System.Linq.Enumerable.OfType<CheckBox>(grid.Children));
                 if (checkBox != null)
                 {
-                    num2++;
-                    bool? isChecked = checkBox.IsChecked;
+                    channelCount++;
                     // An indeterminate (null) channel box counts as unselected.
-                    bool valueOrDefault = isChecked.GetValueOrDefault();
-                    if (valueOrDefault)
+                    if (checkBox.IsChecked.GetValueOrDefault())
                     {
-                        num++;
+                        checkedCount++;
                     }
                 }
             }
-            this.selectedCount.Text = string.Format("{0}/{1} selected", num, num2);
+            this.selectedCount.Text = string.Format("{0}/{1} selected", checkedCount, channelCount);
             if (!this.suppressMasterSync)
             {
                 // The master box is checked only when every counted channel is checked. With zero
                 // channels it stays unchecked, so an empty device never shows as fully selected.
                 // The flag keeps the master handlers from fanning this value out to the channels.
                 this.suppressMasterSync = true;
-                this.masterCheckBox.IsChecked = new bool?(num2 > 0 && num == num2);
+                this.masterCheckBox.IsChecked = new bool?(channelCount > 0 && checkedCount == channelCount);
                 this.suppressMasterSync = false;
             }
         }
@@ -777,8 +771,7 @@ public partial class MainWindow : Window
         internal void OnExpandClick(global::System.Object s, global::System.Windows.RoutedEventArgs e)
         {
             // Toggle the channel list, and show an arrow that matches the new state.
-            bool flag = this.channelsStack.Visibility == global::System.Windows.Visibility.Visible;
-            if (flag)
+            if (this.channelsStack.Visibility == global::System.Windows.Visibility.Visible)
             {
                 this.channelsStack.Visibility = global::System.Windows.Visibility.Collapsed;
                 this.expandButton.Content = "▶";
@@ -817,11 +810,10 @@ public partial class MainWindow : Window
         }
         internal void OnItemMouseDown(global::System.Object s, global::System.Windows.Input.MouseButtonEventArgs e)
         {
-            CheckBox checkBox = this.channelCheckBox;
             bool? isChecked = this.channelCheckBox.IsChecked;
             // Clicking anywhere on the row toggles the channel box; an indeterminate box stays
             // indeterminate. The count is refreshed right away.
-            checkBox.IsChecked = (isChecked != null) ? new bool?(!isChecked.GetValueOrDefault()) : null;
+            this.channelCheckBox.IsChecked = (isChecked != null) ? new bool?(!isChecked.GetValueOrDefault()) : null;
             this.parentState.UpdateSelectionCount();
         }
     }
