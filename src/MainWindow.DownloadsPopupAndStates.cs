@@ -465,7 +465,7 @@ public partial class MainWindow : Window
                 // Movement of 5 pixels or more on either axis turns the press into a drag;
                 // anything smaller stays a click. The start point is in this control's client
                 // coordinates, and capture keeps later moves in the same space.
-                if (dx >= 5 || dy >= 5)
+                if (dx >= TileDragThreshold || dy >= TileDragThreshold)
                 {
                     this.owner._isTileDragging = true;
                 }
@@ -518,7 +518,7 @@ public partial class MainWindow : Window
             {
                 int dx = Math.Abs(e.Location.X - this.owner._dragStartPoint.X);
                 int dy = Math.Abs(e.Location.Y - this.owner._dragStartPoint.Y);
-                if (dx >= 5 || dy >= 5)
+                if (dx >= TileDragThreshold || dy >= TileDragThreshold)
                 {
                     this.owner._isTileDragging = true;
                 }
