@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Shapes;
 using WpfBrushes = System.Windows.Media.Brushes;
 using WpfBrush = System.Windows.Media.Brush;
-using WpfPath = System.IO.Path;               // jangan pakai WPF Path
 using WpfColor = System.Windows.Media.Color;
 using WpfPoint = System.Windows.Point;
 
