@@ -1,7 +1,4 @@
 using RenraTo.Models;
-using RenraTo.Models;
-using RenraTo.Models;
-using RenraTo.Models;
 using RenraTo.Services;
 using Microsoft.Win32;
 using System;
@@ -12,7 +9,6 @@ using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Threading;
 using System.Windows.Threading;
 using System.Windows.Controls.Primitives;
 using Forms = System.Windows.Forms;
