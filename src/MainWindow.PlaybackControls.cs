@@ -21,7 +21,7 @@ namespace RenraTo
     
     public partial class MainWindow : Window
     {
-        #region Variables
+        #region Event tags
 
         /// <summary>
         /// Returns an upper-case event letter for a list item. It reads the EventType property

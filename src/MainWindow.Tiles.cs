@@ -793,7 +793,7 @@ namespace RenraTo
                 PlayPauseBtn.Content = "▶";
         }
 
-        #region codes
+        #region Saved devices
 
         /// <summary>
         /// Reloads the sidebar from the saved JSON. A JSON null becomes an empty list.
@@ -803,7 +803,7 @@ namespace RenraTo
 
             // clean list
             ClearSidebarDevices();
-            // 1️⃣ Read saved JSON string
+            // Read saved JSON string
             List<DeviceInfo> devices = JsonConvert
                               .DeserializeObject<List<DeviceInfo>>(Properties.Settings.Default.DeviceData)
                               ?? new List<DeviceInfo>();
@@ -825,7 +825,7 @@ namespace RenraTo
             // Save the new data back to the settings
             Properties.Settings.Default.DeviceData = modifiedJson;
             Properties.Settings.Default.Save(); // Persist the change
-                                                 // 3️⃣ Display results in sidebar
+                                                 // Display results in sidebar
             try
             {
                 if (devices != null)

@@ -397,8 +397,6 @@ namespace RenraTo
             }
         }
 
-        #region Imported Methods
-
         private void Timeline4_SeekRequested(int idx, DateTime t)
         {
             try
@@ -705,8 +703,6 @@ namespace RenraTo
 
             return result;
         }
-
-        #endregion
 
         #endregion
 
