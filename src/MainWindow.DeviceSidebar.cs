@@ -170,13 +170,13 @@ namespace RenraTo
             
             if (hasExpandableChannels && disabledChannels != null)
             {
-                int checkedCount = 0;
+                int channelCount = 0;
 
                 foreach (var ch in disabledChannels)
                 {
                     // Zero bitrate draws the channel red and struck through. Any nonzero value
                     // counts as active.
-                    bool isColor = ch.BitrateKbps != 0;
+                    bool hasBitrate = ch.BitrateKbps != 0;
                     // The badge needs both flags. Video loss on a channel that isn't recording
                     // shows no badge.
                     bool isVideoLoss = ch.VideoLoss && ch.Recording;
@@ -220,7 +220,7 @@ namespace RenraTo
                         FontWeight = FontWeights.Medium,
                         Margin = new Thickness(0, 0, 0, 2)
                     };
-                    if (!isColor)
+                    if (!hasBitrate)
                     {
                         chTextBlock.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#EF4444")); // red
                         chTextBlock.TextDecorations = TextDecorations.Strikethrough;
@@ -292,10 +292,10 @@ namespace RenraTo
 
                     // Counts rows built, not rows ticked. It is the denominator of the label: 4
                     // channels give "0/4 selected".
-                    checkedCount++;
+                    channelCount++;
                 }
 
-                selectedCount.Text = $"0/{checkedCount} selected";
+                selectedCount.Text = $"0/{channelCount} selected";
 
                 masterCheckBox.Checked += sidebarState.OnMasterChecked;
                 masterCheckBox.Unchecked += sidebarState.OnMasterUnchecked;

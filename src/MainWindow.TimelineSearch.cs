@@ -447,7 +447,7 @@ namespace RenraTo
                     try { _svc.StopPlayback(old); } catch { }
                 }
 
-                var req2 = new PlaybackRequest
+                var req = new PlaybackRequest
                 {
                     BeginTime = t.ToString("yyyy-MM-dd HH:mm:ss"),
                     EndTime = end.ToString("yyyy-MM-dd HH:mm:ss"),
@@ -455,7 +455,7 @@ namespace RenraTo
                     FileName = ""   // time-based route like sync seek
                 };
 
-                var resp = _svc.StartPlayback(deviceIp, req2, _renderHwnds[idx]);
+                var resp = _svc.StartPlayback(deviceIp, req, _renderHwnds[idx]);
                 _playHandles[idx] = resp.PlaybackHandle;
                 _lastPlayback[idx] = resp;
 
@@ -467,7 +467,7 @@ namespace RenraTo
                 MarkPlaying(idx, true);
 
                 // Unlike the dialog path, the clock here is the requested seek time.
-                if (DateTime.TryParse(req2.BeginTime, out var begClock))
+                if (DateTime.TryParse(req.BeginTime, out var begClock))
                     _currentClock[idx] = begClock;
 
                 _audio[idx] = new SlotAudio
