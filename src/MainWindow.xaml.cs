@@ -113,7 +113,7 @@ namespace RenraTo
         DispatcherTimer _uiTimer;
         private readonly ILoggingService _logger;
         private readonly UpgradeService _upgrade;
-        // === Portable Tile Drag (MainWindow) ===
+        // === Tile drag ===
         private bool _isTileDragging = false;
         private System.Drawing.Point _dragStartPoint;
         private const int TileDragThreshold = 5;
@@ -190,7 +190,7 @@ namespace RenraTo
             UpdateSliderTimeLabels();
 
 
-            // Wire the timeline's scrub callback to your real seek logic
+            // Wire the timeline's scrub callback to the seek logic
             Timeline4.SeekRequested += Timeline4_SeekRequested;
 
             // Wire SyncPlay drag -> seek all panes
@@ -216,7 +216,7 @@ namespace RenraTo
                 _uiWindowBegin.GetValueOrDefault(0),
                 _uiWindowEnd.GetValueOrDefault(0));
 
-            // Drag-to-seek lands here (when you release the playhead). We reuse your existing seek code.
+            // Drag-to-seek lands here (when you release the playhead) and reuses the seek code.
             Timeline4.SeekRequested += (screenIdx, when) =>
             {
                 // The seek happens only when the screen has a live handle greater than zero. The
@@ -461,7 +461,7 @@ namespace RenraTo
                 // while scrubbing, temporarily halt clock progression
                 try { if (!wasPaused) _svc.PausePlayback(handle, true /*playPause=true*/); } catch (Exception ex) { _logger.LogError("[PausePlayback] ERROR", ex); }
 
-                // Call your existing seeker exactly as requested (SeekTo does decode+show)
+                // SeekTo does decode+show
                 SeekTo(handle, idx, when);
 
                 // ignore UI updates for a brief moment while the decoder recreates
