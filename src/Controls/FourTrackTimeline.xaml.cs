@@ -318,13 +318,13 @@ namespace RenraTo.Controls
             var t = begin + TimeSpan.FromTicks((long)(windowSpan.Ticks * fraction));
 
             // --- Pastikan hanya player yang ada file/recording di posisi waktu itu yang bisa di-seek ---
-            bool t1 = Bar1.HasRecordingAt(t);
-            bool t2 = Bar2.HasRecordingAt(t);
-            bool t3 = Bar3.HasRecordingAt(t);
-            bool t4 = Bar4.HasRecordingAt(t);
+            bool hasRec1 = Bar1.HasRecordingAt(t);
+            bool hasRec2 = Bar2.HasRecordingAt(t);
+            bool hasRec3 = Bar3.HasRecordingAt(t);
+            bool hasRec4 = Bar4.HasRecordingAt(t);
 
             // If no row has a recording at t, the click is dropped, even in sync mode.
-            if (!(t1 || t2 || t3 || t4))
+            if (!(hasRec1 || hasRec2 || hasRec3 || hasRec4))
                 return; // Tidak ada file pada waktu ini di semua player
 
             // SYNC PLAY: SEMUA player diposisikan ke waktu ini
