@@ -7,13 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using A = System.Windows.Controls;
-using B = System.Windows.Documents;
-using C = System.Windows.Input;
-using D = System.Windows.Interop;
-using E = System.Windows.Media;
-using F = System.Windows.Media.Imaging;
-using R = System.Windows.Shapes;
 using Rectangle = System.Drawing.Rectangle;
 using Size = System.Drawing.Size;
 using Point = System.Drawing.Point;
@@ -800,7 +793,7 @@ namespace RenraTo
                 PlayPauseBtn.Content = "▶";
         }
 
-        #region codes
+        #region Saved devices
 
         /// <summary>
         /// Reloads the sidebar from the saved JSON. A JSON null becomes an empty list.
@@ -810,7 +803,7 @@ namespace RenraTo
 
             // clean list
             ClearSidebarDevices();
-            // 1️⃣ Read saved JSON string
+            // Read saved JSON string
             List<DeviceInfo> devices = JsonConvert
                               .DeserializeObject<List<DeviceInfo>>(Properties.Settings.Default.DeviceData)
                               ?? new List<DeviceInfo>();
@@ -832,7 +825,7 @@ namespace RenraTo
             // Save the new data back to the settings
             Properties.Settings.Default.DeviceData = modifiedJson;
             Properties.Settings.Default.Save(); // Persist the change
-                                                 // 3️⃣ Display results in sidebar
+                                                 // Display results in sidebar
             try
             {
                 if (devices != null)
