@@ -514,7 +514,7 @@ namespace RenraTo
                 }
 
                 // ----------------------------------------------------
-                // OPEN FILE USING LIBVLC INSTANCE
+                // OPEN FILE WITH THE SDK'S LOCAL PLAYBACK
                 // ----------------------------------------------------
                 try
                 {
@@ -754,7 +754,7 @@ namespace RenraTo
                     try { ExitFullscreen(); } catch { /* ignore */ }
                 }
 
-                // Stop the Hik player or old demo resources
+                // Stop the SDK playback on this tile
                 if(_playHandles.TryGetValue(index, out var handle) && handle > 0)
                 {
                     try { _svc.StopPlayback(handle); } catch { }
