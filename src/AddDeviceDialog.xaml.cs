@@ -332,12 +332,12 @@ namespace RenraTo
 
             if (isCloud)
             {
-                // ✅ Cloud mode: no restrictions
+                // Cloud mode: no restrictions
                 // Do nothing → TextBox behaves normal
             }
             else
             {
-                // ✅ IP mode: add restrictions
+                // IP mode: add restrictions
                 IpTextBox.PreviewTextInput += Ipadd_PreviewTextInput;
                 IpTextBox.PreviewKeyDown += Ipadd_PreviewKeyDown;
                 DataObject.AddPastingHandler(IpTextBox, OnIpTextBoxPaste);

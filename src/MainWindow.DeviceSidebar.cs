@@ -411,7 +411,7 @@ namespace RenraTo
         SyncPlayPauseButton(index);
 
 
-        // ✅ Update button visibility based on current playback type
+        // Update button visibility based on current playback type
         UpdateButtonVisibilityForActiveScreen(index);
         }
         private void UpdateButtonVisibilityForActiveScreen(int screenIndex)
